@@ -1,0 +1,16 @@
+using System;
+
+namespace Debugger.Common
+{
+    [Serializable]
+    public enum BarCommand
+    {
+        ActiveDebugger,
+        Active,
+        StepInto,
+        StepOut,
+        StepOver,
+        Continue,
+        StopDebugging,
+    }
+}

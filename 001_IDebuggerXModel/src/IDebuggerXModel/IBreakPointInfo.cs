@@ -1,0 +1,45 @@
+using System.Collections.Generic;
+
+namespace Debugger.Common
+{
+    public interface IBreakPointInfo
+    {
+        void Resume();
+
+
+        IBreakpointLocation Location
+        {
+            get;            
+        }
+
+        BreakpointReason BreakpointReason
+        {
+            get;
+        }
+
+        object Data
+        {
+            get;
+        }
+
+        ICollection<IMember> LocalMembers
+        {
+            get; 
+        }
+
+        ICollection<IMember> GlobalMembers
+        {
+            get;           
+        }
+
+        ICollection<object> CallStack
+        {
+            get;           
+        }
+
+
+        object Eval(string value);
+
+        bool Execute(string expression);
+    }
+}

@@ -1,0 +1,16 @@
+namespace Debugger.Common
+{
+    public interface IBreakpointLocation
+    {
+        int LineNumber
+        {
+            get;
+        }
+
+        bool Enabled
+        {
+            get;
+            set;
+        }
+    }
+}

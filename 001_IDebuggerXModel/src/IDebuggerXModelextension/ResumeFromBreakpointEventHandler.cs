@@ -1,0 +1,4 @@
+namespace Debugger.Common
+{
+    public delegate void ResumeFromBreakpointEventHandler(object sender, IBreakPointInfo breakpointInfo);
+}

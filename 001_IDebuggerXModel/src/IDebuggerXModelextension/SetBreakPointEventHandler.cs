@@ -1,0 +1,5 @@
+namespace Debugger.Common
+{
+    public delegate void SetBreakPointEventHandler(object sender, int line);
+
+}

@@ -1,0 +1,4 @@
+namespace Debugger.Common
+{
+    public delegate void SetCurrentStatementSpanIndicatorEventHandler(object sender, int line);
+}

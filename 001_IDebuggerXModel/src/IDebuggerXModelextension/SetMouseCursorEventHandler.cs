@@ -1,0 +1,7 @@
+namespace Debugger.Common
+{
+    using System.Windows.Forms;
+
+    public delegate void SetMouseCursorEventHandler(object sender, Cursor cursor);
+
+}

@@ -1,0 +1,6 @@
+namespace Debugger.Interfaces.BreakPoints {
+	public class BreakPointsManager {
+		public BreakPointsManager() {
+		}
+	}
+}

@@ -1,0 +1,4 @@
+namespace Debugger.ScriptingEx
+{
+    public delegate void TracerWriteEventHandler(object sender, TracerWriteEventArgs e);
+}
