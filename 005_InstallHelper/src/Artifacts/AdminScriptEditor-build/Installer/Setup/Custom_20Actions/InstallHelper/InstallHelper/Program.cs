@@ -9,7 +9,7 @@ namespace InstallHelper {
         }
 
         static void UpdateWsfDefinition() {
-            string settings = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"welleLio\AdminScriptEditor\settings");
+            string settings = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "welleLio", "AdminScriptEditor", "settings");
             if (!File.Exists(settings)) {
                 return;
             }
