@@ -14,6 +14,7 @@ using Debugger.ScriptingEx.Helpers.BreakPoints;
 using Debugger.ScriptingEx.Helpers.CodeContext;
 using Debugger.ScriptingEx.Threading;
 using Debugger.Interfaces.BreakPoints;
+using BreakPointsManager = Debugger.ScriptingEx.BreakPoints.BreakPointsManager;
 
 
 namespace Debugger.ScriptingEx
@@ -202,7 +203,7 @@ namespace Debugger.ScriptingEx
 
         public void StartDebugger(string sourceFile, string Arguments, bool isFile)
         {
-            DebugThread dt = new DebugThread(sourceFile, Arguments);
+            DebugThread dt = new DebugThread(sourceFile, Arguments, isFile);
             dt.OnDebugThread += new DebbuggingThreadDeployedEventHandler(OnDebugThread);
             dt.StartThread();
         }

@@ -9,7 +9,7 @@ namespace Debugger.ScriptingEx.Helpers.BreakPoints
 {
     public delegate void DebuggerResumeFromBreakpointEventHandler(object sender, BreakPointInfo e);
 
-    public class BreakPointInfo : StackFrames
+    public partial class BreakPointInfo : StackFrames
     {
         #region Variables
         protected readonly IActiveScriptErrorDebug _Error;

@@ -118,7 +118,7 @@ namespace Debugger.ScriptingEx.Threading
 			/// 
 			/// </summary>
 			/// <param name="fileName"></param>
-			public StartDebuggingInfo(string fileName):this(fileName,string.Empty,null)
+			public StartDebuggingInfo(string fileName):this(fileName,null,true)
 			{
 			}
 

@@ -9,7 +9,7 @@ namespace Debugger.ScriptingEx.Helpers.BreakPoints
 	/// <remarks>It's possible to create expression evaluations as 
 	/// breakpoints or assertions
 	/// </remarks>
-	public class BreakPointInfo
+	public partial class BreakPointInfo
 	{
 		/// <summary>
 		/// 
@@ -35,7 +35,7 @@ namespace Debugger.ScriptingEx.Helpers.BreakPoints
 		/// 
 		/// </summary>
 		/// <param name="DebugBreakPoint"></param>
-		public BreakPointInfo(IDebugBreakPoint DebugBreakPoint)
+		public BreakPointInfo(IDebugBreakPoint DebugBreakPoint) : base(null)
 		{
 			IDebugDocumentContext iDebugDocumentContext=DebugBreakPoint.GetDocumentContext();
 
