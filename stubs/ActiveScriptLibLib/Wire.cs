@@ -1,5 +1,6 @@
-// STAND-IN: the line protocol between the Process Debug Manager stand-in (MachineDebugManager.cs) and the
-// stand-in script host (stubs/ScriptHost); both compile this file. One message a line, fields split by tabs.
+// STAND-IN: the line protocol of the stand-ins: between the Process Debug Manager stand-in (MachineDebugManager.cs) and the
+// stand-in script host (stubs/ScriptHost), and between stubs/System.Management.Automation and stubs/PowerShellEngine;
+// all of them compile this file. One message a line, fields split by tabs.
 using System.Text;
 
 namespace ActiveScriptLibLib

@@ -12,5 +12,11 @@ namespace Debugger.Common
         StepOver,
         Continue,
         StopDebugging,
+        Start,
+        StartWithoutDebug,
+        Restart,
+        Break,
+        Resume = Continue,
+        Stop = StopDebugging,
     }
 }

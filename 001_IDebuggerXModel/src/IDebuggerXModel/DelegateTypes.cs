@@ -13,6 +13,7 @@ namespace Debugger.Common
         StepOver,
         UserPause,
         Exception,
+        Error = Exception,
     }
 
     public delegate void BreakpointRemovedEventHandler(object sender, IBreakpointLocation breakpointInfo);

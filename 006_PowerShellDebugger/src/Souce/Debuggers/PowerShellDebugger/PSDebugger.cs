@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Management.Automation.Interpreter;
 using System.Text;
 using System.Collections.ObjectModel;
 using System.Management.Automation;
