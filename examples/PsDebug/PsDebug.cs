@@ -1,5 +1,6 @@
 // Example: a console IDE for the PowerShell debugger.
-// mono bin/PsDebug.exe script.ps1 [breakpoint line ...] [-- script arguments]
+// mono bin/PsDebug.exe [--remote] script.ps1 [breakpoint line ...] [-- script arguments]
+// --remote: through RemoteDebuggerServer, which runs the script in the console client PowerShellDebuggerConsoleClient.exe.
 // At a break or an error: into, over, out, go, stop, eval <expr>, exec <statement>, bp <line> (lines count from 1).
 using System;
 using System.Collections;
@@ -10,6 +11,7 @@ using System.Linq;
 using Debugger.Common;
 using PowerShell.Debugger;
 using PowerShellDebugger;
+using PSRemoteDebug;
 
 namespace PsDebug
 {
@@ -17,23 +19,28 @@ namespace PsDebug
     {
         static int Main(string[] args)
         {
+            bool remote = args.Length > 0 && args[0] == "--remote";
+            if (remote) args = args.Skip(1).ToArray();
             if (args.Length == 0)
             {
-                Console.Error.WriteLine("usage: PsDebug script.ps1 [breakpoint line ...] [-- script arguments]");
+                Console.Error.WriteLine("usage: PsDebug [--remote] script.ps1 [breakpoint line ...] [-- script arguments]");
                 return 1;
             }
             int dashes = Array.IndexOf(args, "--");
             string[] lines = args.Skip(1).Take((dashes < 0 ? args.Length : dashes) - 1).ToArray();
 
-            IDebugger debugger = new PSDebugger(null);
+            IDebugger debugger = remote ? (IDebugger)RemoteDebuggerServer.NewRemoteDebuggerServer(null) : new PSDebugger(null);
             // each stop: how to evaluate and execute there
             BlockingCollection<Tuple<Func<string, object>, Func<string, bool>>> stops = new BlockingCollection<Tuple<Func<string, object>, Func<string, bool>>>();
             debugger.SourceFile = Path.GetFullPath(args[0]);
             debugger.Arguments = dashes < 0 ? null : string.Join(" ", args.Skip(dashes + 1).Select(a => "'" + a.Replace("'", "''") + "'"));
             debugger.GetSource += (IDebugger sender, out string source) => source = File.ReadAllText(args[0]);
-            foreach (string line in lines)
-                debugger.AddBreakpoint(int.Parse(line) - 1);
+            // the remote debugger takes breakpoints once its client has started
+            EventHandler setBreakpoints = (s, e) => { foreach (string line in lines) debugger.AddBreakpoint(int.Parse(line) - 1); };
+            if (remote) debugger.SetBreakpointOnStartup += setBreakpoints;
+            else setBreakpoints(null, EventArgs.Empty);
             debugger.WriteToOutPut += (s, data) => { if (!stops.IsAddingCompleted) Print(data); };
+            debugger.WriteErrorLineToOutPut += (s, data) => { if (!stops.IsAddingCompleted) Print(data); };
             debugger.BreakpointHit += (s, info) =>
             {
                 Console.WriteLine("break at line " + (info.Location.LineNumber + 1) + " (" + info.BreakpointReason + ")");
@@ -51,7 +58,7 @@ namespace PsDebug
             };
             debugger.DebugEnded += (s, e) => stops.CompleteAdding();
 
-            debugger.ProcessCommand(BarCommand.Start);
+            debugger.ProcessCommand(remote ? BarCommand.Continue : BarCommand.Start);
             foreach (Tuple<Func<string, object>, Func<string, bool>> stop in stops.GetConsumingEnumerable())
                 Prompt(debugger, stop.Item1, stop.Item2);
             Console.WriteLine("debugging ended");

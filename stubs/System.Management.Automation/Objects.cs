@@ -44,11 +44,13 @@ namespace System.Management.Automation
         IEnumerator IEnumerable.GetEnumerator() { return _members.GetEnumerator(); }
     }
 
+    [Serializable]
     public class PSObject
     {
         private readonly object _baseObject;
         private readonly string _text;
-        private List<PSMemberInfo> _members;
+        // members stay in the process that read them: a copy (another AppDomain) keeps type name and text
+        [NonSerialized] private List<PSMemberInfo> _members;
 
         public PSObject(object obj) { _baseObject = obj; }
 
@@ -72,6 +74,7 @@ namespace System.Management.Automation
                 if (_members == null)
                 {
                     _members = new List<PSMemberInfo>();
+                    if (_baseObject != null)
                     foreach (PropertyInfo property in _baseObject.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
                     {
                         PropertyInfo p = property;

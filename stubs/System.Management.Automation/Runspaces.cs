@@ -198,8 +198,10 @@ namespace System.Management.Automation.Runspaces
             }
         }
 
+        /// <summary>Takes what the pipeline writes; a closed reader refuses it, and the writer fails.</summary>
         internal void Add(T item)
         {
+            if (!_open) throw new InvalidOperationException("The pipeline's output has been closed.");
             lock (_items) _items.Enqueue(item);
             EventHandler handler = DataReady;
             if (handler != null) handler(this, EventArgs.Empty);

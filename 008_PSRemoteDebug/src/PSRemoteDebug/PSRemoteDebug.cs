@@ -113,7 +113,7 @@ namespace PSRemoteDebug
                     {
                         clientProcess = Process.Start(psi);
                     }
-                    while (!clientStarted && clientProcess.Responding && timeOut.CompareTo(DateTime.Now) > 0)
+                    while (!clientStarted && !clientProcess.HasExited && timeOut.CompareTo(DateTime.Now) > 0)
                     {
                         System.Threading.Thread.Sleep(10);
                     }

@@ -1371,6 +1371,11 @@ namespace PowerShell.Debugger {
     /// </summary>
     public PSDPSHost PSDPSHost { get { return this.psdPSHost; } }
 
+    /// <summary>
+    /// the console raw UI of the session's host, when its I/O is this process's console
+    /// </summary>
+    public ConsolePSDPSHostRawUserInterface ConsoleRawUserInterface { get; set; }
+
     private IBreakpointLocation currentBreakpoint;
     /// <summary>
     /// the current break Point

@@ -29,7 +29,7 @@ namespace PowerShell.Debugger
     }
 
     /// <summary>
-    /// The console's raw UI when the host was made for one, else the debugger's own buffer
+    /// The console's raw UI when the host or its debugger was made for one, else the debugger's own buffer
     /// </summary>
     public override PSHostRawUserInterface RawUI
     {
@@ -40,6 +40,10 @@ namespace PowerShell.Debugger
           if (psdPSHost.ConsolePSDPSHostRawUserInterface != null)
           {
             rawUI = psdPSHost.ConsolePSDPSHostRawUserInterface;
+          }
+          else if (psdPSHost.PSDebugger != null && psdPSHost.PSDebugger.ConsoleRawUserInterface != null)
+          {
+            rawUI = psdPSHost.PSDebugger.ConsoleRawUserInterface;
           }
           else
           {
