@@ -81,8 +81,10 @@ namespace PowerShellEngine
             {
                 case "script": _scripts.Add(new SessionStateFunctionEntry(m[1], m[2])); break;
                 case "var":
-                    if (_runspace == null) _variables[m[1]] = Codec.Primitive(m, 2);
-                    else _runspace.SessionStateProxy.SetVariable(m[1], Codec.Primitive(m, 2));
+                    int at = 2;
+                    object value = Codec.Decode(m, ref at);
+                    if (_runspace == null) _variables[m[1]] = value;
+                    else _runspace.SessionStateProxy.SetVariable(m[1], value);
                     break;
                 case "open":
                     InitialSessionState state = InitialSessionState.CreateDefault2();
@@ -151,15 +153,71 @@ namespace PowerShellEngine
         }
     }
 
+    /// <summary>
+    /// Objects of the stand-in's process, handed in by reference: each is a PSObject here whose methods call
+    /// back to that process (host call "Invoke"), and which goes back out as the same object.
+    /// </summary>
+    public static class References
+    {
+        private static readonly Dictionary<string, PSObject> _proxies = new Dictionary<string, PSObject>();
+
+        internal static PSObject Proxy(string id, string typeName, IEnumerable<string> methods)
+        {
+            lock (_proxies)
+            {
+                PSObject proxy;
+                if (_proxies.TryGetValue(id, out proxy)) return proxy;
+                proxy = new PSObject();
+                proxy.TypeNames.Insert(0, typeName);
+                proxy.Properties.Add(new PSNoteProperty("__ref", id));
+                foreach (string method in methods.Distinct())
+                    proxy.Methods.Add(new PSScriptMethod(method, ScriptBlock.Create("[PowerShellEngine.References]::Call('" + id + "', '" + method + "', $args)")));
+                _proxies[id] = proxy;
+                return proxy;
+            }
+        }
+
+        internal static string IdOf(object value)
+        {
+            PSObject proxy = value as PSObject;
+            return proxy == null || proxy.Properties["__ref"] == null ? null : (string)proxy.Properties["__ref"].Value;
+        }
+
+        public static object Call(string id, string method, object[] arguments)
+        {
+            List<object> f = new List<object> { "Invoke", id, method, arguments.Length };
+            foreach (object argument in arguments) Codec.Value(f, argument, 0);
+            string[] result = HostCall.Call(f.ToArray());
+            int at = 2;
+            return Codec.Decode(result, ref at);
+        }
+    }
+
     /// <summary>How values, errors and parsed statements travel to the stand-in.</summary>
     internal static class Codec
     {
         private static readonly Type[] Primitives = { typeof(string), typeof(bool), typeof(char), typeof(int), typeof(long), typeof(double), typeof(decimal), typeof(byte), typeof(short), typeof(float), typeof(uint), typeof(ulong) };
 
-        public static object Primitive(string[] m, int at)
+        /// <summary>A value the stand-in sends: n, p type text, r id type count method-names (an object of its process), or v (a void method's nothing).</summary>
+        public static object Decode(string[] f, ref int i)
         {
-            Type type = Primitives.FirstOrDefault(t => t.Name == m[at]);
-            return type == null ? null : Convert.ChangeType(m[at + 1], type, CultureInfo.InvariantCulture);
+            switch (f[i++])
+            {
+                case "p":
+                    string typeName = f[i];
+                    Type type = Primitives.First(t => t.Name == typeName);
+                    i += 2;
+                    return Convert.ChangeType(f[i - 1], type, CultureInfo.InvariantCulture);
+                case "v":
+                    return System.Management.Automation.Internal.AutomationNull.Value;
+                case "r":
+                    int count = int.Parse(f[i + 2]);
+                    PSObject proxy = References.Proxy(f[i], f[i + 1], f.Skip(i + 3).Take(count));
+                    i += 3 + count;
+                    return proxy;
+                default:
+                    return null;
+            }
         }
 
         /// <summary>n: null; p type text: a primitive; e ...: an error record; a count values: an array;
@@ -167,7 +225,9 @@ namespace PowerShellEngine
         public static object[] Value(List<object> f, object value, int depth)
         {
             object baseObject = value is PSObject ps ? ps.BaseObject : value;
-            if (value == null || baseObject == null)
+            if (References.IdOf(value) != null)
+                f.AddRange(new object[] { "r", References.IdOf(value) });
+            else if (value == null || baseObject == null)
                 f.Add("n");
             else if (Primitives.Contains(baseObject.GetType()))
                 f.AddRange(new object[] { "p", baseObject.GetType().Name, Convert.ToString(baseObject, CultureInfo.InvariantCulture) });

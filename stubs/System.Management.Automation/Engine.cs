@@ -81,7 +81,9 @@ namespace System.Management.Automation.Runspaces
 
         public void SetVariable(string name, object value)
         {
-            Send("var", name, value == null ? "" : Codec.IsPrimitive(value) ? value.GetType().Name : "String", Convert.ToString(value, CultureInfo.InvariantCulture));
+            List<object> fields = new List<object> { "var", name };
+            Codec.Encode(fields, value);
+            Send(fields.ToArray());
         }
 
         public void Invoke(Pipeline pipeline, bool nested)
@@ -190,6 +192,7 @@ namespace System.Management.Automation.Runspaces
                     case "Name": result.Add(host.Name); break;
                     case "Version": result.Add(host.Version); break;
                     case "SetShouldExit": host.SetShouldExit(int.Parse(m[3])); break;
+                    case "Invoke": Codec.Invoke(m, result); break;
                     case "Write": ui.Write(m[3]); break;
                     case "WriteColor": ui.Write(Color(m[3]), Color(m[4]), m[5]); break;
                     case "WriteLine": ui.WriteLine(m[3]); break;
@@ -248,7 +251,49 @@ namespace System.Management.Automation.Runspaces
     {
         private static readonly Type[] Primitives = { typeof(string), typeof(bool), typeof(char), typeof(int), typeof(long), typeof(double), typeof(decimal), typeof(byte), typeof(short), typeof(float), typeof(uint), typeof(ulong) };
 
-        public static bool IsPrimitive(object value) { return Primitives.Contains(value.GetType()); }
+        // objects handed to the engine by reference, by id
+        private static readonly List<object> References = new List<object>();
+
+        /// <summary>n; p type text; or r id type count method-names: an object of this process, by reference.</summary>
+        public static void Encode(List<object> f, object value)
+        {
+            if (value == null)
+                f.Add("n");
+            else if (Primitives.Contains(value.GetType()))
+                f.AddRange(new object[] { "p", value.GetType().Name, Convert.ToString(value, CultureInfo.InvariantCulture) });
+            else
+            {
+                int id;
+                lock (References)
+                {
+                    id = References.FindIndex(r => ReferenceEquals(r, value));
+                    if (id < 0) { References.Add(value); id = References.Count - 1; }
+                }
+                List<string> methods = value.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance)
+                    .Where(m => !m.IsSpecialName && m.DeclaringType != typeof(object) && m.DeclaringType != typeof(MarshalByRefObject)).Select(m => m.Name).ToList();
+                f.AddRange(new object[] { "r", id, value.GetType().FullName, methods.Count });
+                f.AddRange(methods);
+            }
+        }
+
+        /// <summary>"host", id, "Invoke", object id, method, argument count, arguments: a method call the engine
+        /// makes on an object of this process; its result is encoded, v for a void method.</summary>
+        public static void Invoke(string[] m, List<object> result)
+        {
+            object target;
+            lock (References) target = References[int.Parse(m[3])];
+            int at = 6;
+            object[] arguments = new object[int.Parse(m[5])];
+            for (int n = 0; n < arguments.Length; n++) arguments[n] = Decode(m, ref at);
+            MethodInfo method = target.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance).First(x => x.Name == m[4] && x.GetParameters().Length == arguments.Length);
+            ParameterInfo[] parameters = method.GetParameters();
+            for (int n = 0; n < arguments.Length; n++)
+                if (arguments[n] != null && !parameters[n].ParameterType.IsInstanceOfType(arguments[n]))
+                    arguments[n] = Convert.ChangeType(arguments[n], parameters[n].ParameterType, CultureInfo.InvariantCulture);
+            object value = method.Invoke(target, arguments);
+            if (method.ReturnType == typeof(void)) result.Add("v");
+            else Encode(result, value);
+        }
 
         public static object Decode(string[] f, ref int i)
         {
@@ -261,6 +306,7 @@ namespace System.Management.Automation.Runspaces
                     i += 2;
                     return Convert.ChangeType(f[i - 1], type, CultureInfo.InvariantCulture);
                 case "e": i--; return Record(f, ref i);
+                case "r": lock (References) return References[int.Parse(f[i++])];
                 case "a":
                     object[] items = new object[int.Parse(f[i++])];
                     for (int n = 0; n < items.Length; n++) items[n] = Decode(f, ref i);
