@@ -166,7 +166,7 @@ namespace System.Management.Automation.Runspaces
             if (kind == "State")
             {
                 PipelineState state = (PipelineState)Enum.Parse(typeof(PipelineState), m[at++]);
-                pipeline.SetState(state, at < m.Length ? Codec.Exception(m, ref at) : null);
+                pipeline.SetState(state, at < m.Length ? Codec.Record(m, ref at).Exception : null);
             }
             else
             {
@@ -345,11 +345,6 @@ namespace System.Management.Automation.Runspaces
             if (exception is RuntimeException) ((RuntimeException)exception).ErrorRecord = record;
             i += 10;
             return record;
-        }
-
-        public static Exception Exception(string[] f, ref int i)
-        {
-            return Record(f, ref i).Exception;
         }
     }
 }
