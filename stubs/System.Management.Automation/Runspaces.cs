@@ -31,12 +31,28 @@ namespace System.Management.Automation.Runspaces
         IEnumerator IEnumerable.GetEnumerator() { return _items.GetEnumerator(); }
     }
 
+    public class CmdletConfigurationEntry
+    {
+        public CmdletConfigurationEntry(string name, Type implementingType, string helpFileName) { Name = name; ImplementingType = implementingType; }
+        public string Name { get; private set; }
+        public Type ImplementingType { get; private set; }
+    }
+
     public class RunspaceConfiguration
     {
         private readonly RunspaceConfigurationEntryCollection<ScriptConfigurationEntry> _scripts = new RunspaceConfigurationEntryCollection<ScriptConfigurationEntry>();
+        private readonly RunspaceConfigurationEntryCollection<CmdletConfigurationEntry> _cmdlets = new RunspaceConfigurationEntryCollection<CmdletConfigurationEntry>();
 
-        public static RunspaceConfiguration Create() { return new RunspaceConfiguration(); }
+        /// <summary>The cmdlets this assembly implements: Out-LineOutput.</summary>
+        public static RunspaceConfiguration Create()
+        {
+            RunspaceConfiguration configuration = new RunspaceConfiguration();
+            configuration._cmdlets.Append(new CmdletConfigurationEntry("Out-LineOutput", typeof(Microsoft.PowerShell.Commands.Internal.Format.OutLineOutputCommand), null));
+            return configuration;
+        }
+
         public RunspaceConfigurationEntryCollection<ScriptConfigurationEntry> Scripts { get { return _scripts; } }
+        public RunspaceConfigurationEntryCollection<CmdletConfigurationEntry> Cmdlets { get { return _cmdlets; } }
     }
 
     public static class RunspaceFactory

@@ -18,6 +18,7 @@ namespace PowerShellDebugger
     using PowerShell.Debugger;
     using System.Threading;
     using Rectangle = System.Management.Automation.Host.Rectangle;
+    using Size = System.Drawing.Size;
 
     internal class PSDConsole : ScrollableControl, ISupportInitialize
     {
@@ -254,6 +255,7 @@ namespace PowerShellDebugger
                 {
                     this.psdDebugger.DebugEnded += PSDDebugger_DebugEnded;
                     this.psdDebugger.Disposed += PSDDebugger_Disposed;
+                    this.psdDebugger.ConsoleRawUserInterface = this.RawUI;
                 }
 
                 this.Invalidate();
@@ -304,6 +306,7 @@ namespace PowerShellDebugger
             if (this.outLineOutputCommand == null && this.WriteOutRunspace == null)
             {
                 PSDPSHost psHost = new PSDPSHost((ConsolePSDPSHostRawUserInterface) null);
+                ((PSDPSHostUserInterface) psHost.UI).Console = this.RawUI;
                 this.WriteOutRunspace = RunspaceFactory.CreateRunspace(psHost);
                 this.WriteOutRunspace.Open();
                 this.LiveWriter = new QueueConsoleWrite(psHost.UI.RawUI);
@@ -417,6 +420,12 @@ namespace PowerShellDebugger
                     ConsoleColor oldFC = this.RawUI.ForegroundColor;
                     ConsoleColor oldBC = this.RawUI.BackgroundColor;
                     bool templateChanged = false;
+                    for (ColorData cd; (cd = (de is PSObject ? (de as PSObject).BaseObject : de) as ColorData) != null; de = cd.Data)
+                    {
+                        this.RawUI.ForegroundColor = cd.ForeColor;
+                        this.RawUI.BackgroundColor = cd.BackColor;
+                        templateChanged = true;
+                    }
                     if (de is ErrorRecord || (de is PSObject && (de as PSObject).BaseObject is ErrorRecord))
                     {
                         this.RawUI.ForegroundColor = ConsoleColor.Red;

@@ -1372,9 +1372,9 @@ namespace PowerShell.Debugger {
     public PSDPSHost PSDPSHost { get { return this.psdPSHost; } }
 
     /// <summary>
-    /// the console raw UI of the session's host, when its I/O is this process's console
+    /// the console raw UI of the session's host, when its I/O is this process's console or a PSDConsole
     /// </summary>
-    public ConsolePSDPSHostRawUserInterface ConsoleRawUserInterface { get; set; }
+    public PSHostRawUserInterface ConsoleRawUserInterface { get; set; }
 
     private IBreakpointLocation currentBreakpoint;
     /// <summary>

@@ -10,14 +10,15 @@ using PowerShellDebugger;
 namespace PowerShell.Debugger
 {
   /// <summary>
-  /// The host's user interface: writes go to the debugger's output, reads come from the raw UI, and each traced
-  /// statement (WriteDebugLine) is where the debugger breaks.
+  /// The host's user interface: writes go to the debugger's output, or into a PSDConsole's buffer when the host
+  /// has one; reads come from the raw UI, and each traced statement (WriteDebugLine) is where the debugger breaks.
   /// </summary>
   public class PSDPSHostUserInterface : PSHostUserInterface, IDisposable
   {
     private static readonly Regex traceLine = new Regex(@"^\s*(\d+)\+\s.*?>>>>\s?(.*)$");
     private PSDPSHost psdPSHost;
     private PSHostRawUserInterface rawUI;
+    private PSDPSHostRawUserInterface console;
 
     internal event BreakpointHitEventHandler BreakpointHit;
     internal event ResumeFromBreakpointEventHandler ResumeFromBreakpoint;
@@ -44,6 +45,7 @@ namespace PowerShell.Debugger
           else if (psdPSHost.PSDebugger != null && psdPSHost.PSDebugger.ConsoleRawUserInterface != null)
           {
             rawUI = psdPSHost.PSDebugger.ConsoleRawUserInterface;
+            console = rawUI as PSDPSHostRawUserInterface;
           }
           else
           {
@@ -53,6 +55,46 @@ namespace PowerShell.Debugger
           }
         }
         return rawUI;
+      }
+    }
+
+    /// <summary>
+    /// A PSDConsole's buffer, which this interface writes into and reads from
+    /// </summary>
+    internal PSDPSHostRawUserInterface Console
+    {
+      set { rawUI = console = value; }
+    }
+
+    /// <summary>
+    /// Writes the text into the console's buffer at its cursor, wrapping at its width, and moves the cursor after it
+    /// </summary>
+    private void WriteToConsole(ConsoleColor foregroundColor, ConsoleColor backgroundColor, string value)
+    {
+      lock (console)
+      {
+        Coordinates cursor = console.CursorPosition;
+        int width = console.BufferSize.Width - 1;
+        string[] lines = value.Replace("\r", "").Split('\n');
+        for (int i = 0; i < lines.Length; i++)
+        {
+          if (i > 0)
+          {
+            cursor = new Coordinates(0, cursor.Y + 1);
+          }
+          for (int start = 0; start < lines[i].Length; )
+          {
+            if (cursor.X >= width)
+            {
+              cursor = new Coordinates(0, cursor.Y + 1);
+            }
+            int length = Math.Min(width - cursor.X, lines[i].Length - start);
+            console.SetBufferContents(cursor, console.NewBufferCellArray(new string[] { lines[i].Substring(start, length) }, foregroundColor, backgroundColor));
+            cursor.X += length;
+            start += length;
+          }
+        }
+        console.CursorPosition = cursor;
       }
     }
 
@@ -70,17 +112,37 @@ namespace PowerShell.Debugger
       {
         return (RawUI as ConsolePSDPSHostRawUserInterface).ReadLine();
       }
-      return (RawUI as PSDPSHostRawUserInterface).ReadLine();
+      string line = (RawUI as PSDPSHostRawUserInterface).ReadLine();
+      if (RawUI == console)
+      {
+        // the console's Enter ends the line
+        WriteLine();
+      }
+      return line;
     }
 
     public override void Write(string value)
     {
-      FireWriteToOutPut(value);
+      if (RawUI == console)
+      {
+        WriteToConsole(console.ForegroundColor, console.BackgroundColor, value);
+      }
+      else
+      {
+        FireWriteToOutPut(value);
+      }
     }
 
     public override void Write(ConsoleColor foregroundColor, ConsoleColor backgroundColor, string value)
     {
-      FireWriteToOutPut(new ColorData(foregroundColor, backgroundColor, value));
+      if (RawUI == console)
+      {
+        WriteToConsole(foregroundColor, backgroundColor, value);
+      }
+      else
+      {
+        FireWriteToOutPut(new ColorData(foregroundColor, backgroundColor, value));
+      }
     }
 
     public override void WriteLine(string value)
