@@ -36,6 +36,8 @@ namespace Tests
                 ManualResetEvent finished = new ManualResetEvent(false);
                 console.PSDDebugger.DebugEnded += (s, e) => { if (e != Debugger.Common.DebuggerStateChangedEventArgs.Empty) finished.Set(); };
                 Assert.Contains("your name:", WaitFor(console, "your name:"));
+                // the console takes the read on its own thread, right after the prompt
+                form.Invoke((MethodInvoker)delegate { });
                 // typed on the X display, as its user would (xdotool)
                 Process.Start("xdotool", "search --name " + Path.GetFileName(file) + " windowfocus type --delay 50 Alice").WaitForExit();
                 Process.Start("xdotool", "key Return").WaitForExit();
