@@ -33,8 +33,7 @@ namespace System.Management.Automation.Runspaces
 
     public class CmdletConfigurationEntry
     {
-        public CmdletConfigurationEntry(string name, Type implementingType, string helpFileName) { Name = name; ImplementingType = implementingType; }
-        public string Name { get; private set; }
+        public CmdletConfigurationEntry(Type implementingType) { ImplementingType = implementingType; }
         public Type ImplementingType { get; private set; }
     }
 
@@ -47,7 +46,7 @@ namespace System.Management.Automation.Runspaces
         public static RunspaceConfiguration Create()
         {
             RunspaceConfiguration configuration = new RunspaceConfiguration();
-            configuration._cmdlets.Append(new CmdletConfigurationEntry("Out-LineOutput", typeof(Microsoft.PowerShell.Commands.Internal.Format.OutLineOutputCommand), null));
+            configuration._cmdlets.Append(new CmdletConfigurationEntry(typeof(Microsoft.PowerShell.Commands.Internal.Format.OutLineOutputCommand)));
             return configuration;
         }
 

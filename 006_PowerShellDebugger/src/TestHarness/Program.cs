@@ -24,8 +24,8 @@ namespace PowerShellDebugger
         {
             Form form = new Form();
             form.Text = "welleLio PowerShell Debugger Console - " + Path.GetFileName(fileName);
-            form.ClientSize = new System.Drawing.Size(706, 427);
             PSDConsole console = new PSDConsole();
+            form.ClientSize = console.Size;
             console.Dock = DockStyle.Fill;
             // a console's cells: the control measures one character for all
             console.Font = new System.Drawing.Font(System.Drawing.FontFamily.GenericMonospace, 10);
