@@ -20,9 +20,12 @@ namespace Tests
             File.WriteAllText(file, "Write-Host 'hello from the script'\n\"x is $(6 * 7)\"\nGet-Item /nonexistent\n$name = Read-Host 'your name'\nWrite-Host \"hi $name\"\n");
             Form form = null;
             ManualResetEvent shown = new ManualResetEvent(false);
+            // the console raises RequestFocus on its own thread right before it queues a read
+            ManualResetEvent reading = new ManualResetEvent(false);
             Thread ui = new Thread(() =>
             {
                 form = Program.CreateForm(file);
+                ((PSDConsole)form.Controls[0]).RequestFocus += (s, e) => reading.Set();
                 form.Shown += (s, e) => shown.Set();
                 Application.Run(form);
             });
@@ -36,7 +39,7 @@ namespace Tests
                 ManualResetEvent finished = new ManualResetEvent(false);
                 console.PSDDebugger.DebugEnded += (s, e) => { if (e != Debugger.Common.DebuggerStateChangedEventArgs.Empty) finished.Set(); };
                 Assert.Contains("your name:", WaitFor(console, "your name:"));
-                // the console takes the read on its own thread, right after the prompt
+                Assert.True(reading.WaitOne(30000), "the console took no read");
                 form.Invoke((MethodInvoker)delegate { });
                 // typed on the X display, as its user would (xdotool)
                 Process.Start("xdotool", "search --name " + Path.GetFileName(file) + " windowfocus type --delay 50 Alice").WaitForExit();
