@@ -56,7 +56,8 @@ namespace PsDebug
                 Console.WriteLine("error at line " + error.ErrorData.ScriptLineNumber + ", char " + error.ErrorData.OffsetInLine + ": " + error.ErrorData.ExceptionMessage + " (" + error.ErrorData.Command + ")");
                 if (!stops.IsAddingCompleted) stops.Add(Tuple.Create<Func<string, object>, Func<string, bool>>(error.Eval, error.Execute));
             };
-            debugger.DebugEnded += (s, e) => stops.CompleteAdding();
+            // in process, PSDebugger's debug thread raises DebugEnded last with new arguments, once it has let go of the engine
+            debugger.DebugEnded += (s, e) => { if (remote || e != DebuggerStateChangedEventArgs.Empty) stops.CompleteAdding(); };
 
             debugger.ProcessCommand(remote ? BarCommand.Continue : BarCommand.Start);
             foreach (Tuple<Func<string, object>, Func<string, bool>> stop in stops.GetConsumingEnumerable())
