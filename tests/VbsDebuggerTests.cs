@@ -107,6 +107,7 @@ namespace Tests
 
             BreakPointInfo hit = NextStop();
             Assert.Equal("Show < Global code", Frames(hit));
+            Assert.Equal(6u, hit.CurrentStackFrame.CodeContext.Line);
             Assert.Equal("x=3, y=3!", Variables(hit));
             Assert.Equal("3!?", hit.Eval("y & \"?\""));
             Assert.True(hit.Execute("y = \"changed\""));
@@ -163,6 +164,7 @@ namespace Tests
             first.Resume();
 
             BreakPointInfo atCall = NextStop();
+            Assert.Equal(9u, atCall.CurrentStackFrame.CodeContext.Line);
             Assert.Empty(output);
             atCall.Resume();
             Finished();

@@ -1,6 +1,6 @@
 // Example: a console IDE for the VBScript debugger.
 // mono bin/VbsDebug.exe script.vbs [breakpoint line ...] [-- script arguments]
-// At a break: into, over, out, go, abort, eval <expr>, exec <statement>, bp <line> (lines count from 1).
+// Each break and error shows its line (counting from 1). At a break: into, over, out, go, abort, eval <expr>, exec <statement>, bp <line> (lines count from 1).
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
@@ -40,7 +40,7 @@ namespace VbsDebug
             debugger.OnBreakPointHit += (s, e) => { Print("break", e.BreakPoint); stops.Add(e.BreakPoint); };
             debugger.OnScriptError += (s, e) =>
             {
-                Console.WriteLine("error: " + e.BreakPoint.ScriptErroInfo + ": " + e.BreakPoint.ScriptErroInfo.LineText.Trim());
+                Console.WriteLine("error at line " + (e.BreakPoint.CurrentStackFrame.CodeContext.Line + 1) + ": " + e.BreakPoint.ScriptErroInfo + ": " + e.BreakPoint.ScriptErroInfo.LineText.Trim());
                 stops.Add(e.BreakPoint);
             };
             debugger.OnDebugFinished += (s, e) => stops.CompleteAdding();
@@ -54,7 +54,7 @@ namespace VbsDebug
 
         static void Print(string what, BreakPointInfo info)
         {
-            Console.WriteLine(what + " in " + string.Join(" < ", info.Stack.Select(f => f.FunctionName)));
+            Console.WriteLine(what + " at line " + (info.CurrentStackFrame.CodeContext.Line + 1) + " in " + string.Join(" < ", info.Stack.Select(f => f.FunctionName)));
             foreach (Variable variable in info.CurrentStackFrame.Variables)
                 Console.WriteLine("  " + variable.Name + " (" + variable.Type + ") = " + variable.Value);
         }
