@@ -41,15 +41,14 @@ namespace PowerShellEngine
 
     internal class ForwardingHost : PSHost
     {
-        private readonly Guid _id = Guid.NewGuid();
         private readonly ForwardingUI _ui = new ForwardingUI();
 
         public override string Name { get { return HostCall.Call("Name")[2]; } }
         public override Version Version { get { return new Version(HostCall.Call("Version")[2]); } }
-        public override Guid InstanceId { get { return _id; } }
+        public override Guid InstanceId { get { return new Guid(HostCall.Call("InstanceId")[2]); } }
         public override PSHostUserInterface UI { get { return _ui; } }
-        public override CultureInfo CurrentCulture { get { return CultureInfo.InvariantCulture; } }
-        public override CultureInfo CurrentUICulture { get { return CultureInfo.InvariantCulture; } }
+        public override CultureInfo CurrentCulture { get { return CultureInfo.GetCultureInfo(HostCall.Call("CurrentCulture")[2]); } }
+        public override CultureInfo CurrentUICulture { get { return CultureInfo.GetCultureInfo(HostCall.Call("CurrentUICulture")[2]); } }
         public override void SetShouldExit(int exitCode) { HostCall.Call("SetShouldExit", exitCode); }
         public override void EnterNestedPrompt() { }
         public override void ExitNestedPrompt() { }
@@ -117,10 +116,10 @@ namespace PowerShellEngine
         public override ConsoleColor ForegroundColor { get { return Color("ForegroundColor"); } set { HostCall.Call("RawSet", "ForegroundColor", value); } }
         public override ConsoleColor BackgroundColor { get { return Color("BackgroundColor"); } set { HostCall.Call("RawSet", "BackgroundColor", value); } }
         public override Coordinates CursorPosition { get { return Coordinates("CursorPosition"); } set { HostCall.Call("RawSet", "CursorPosition", value.X, value.Y); } }
-        public override Coordinates WindowPosition { get { return Coordinates("WindowPosition"); } set { } }
-        public override int CursorSize { get { return int.Parse(Get("CursorSize")[2]); } set { } }
-        public override Size BufferSize { get { return Size("BufferSize"); } set { } }
-        public override Size WindowSize { get { return Size("WindowSize"); } set { } }
+        public override Coordinates WindowPosition { get { return Coordinates("WindowPosition"); } set { HostCall.Call("RawSet", "WindowPosition", value.X, value.Y); } }
+        public override int CursorSize { get { return int.Parse(Get("CursorSize")[2]); } set { HostCall.Call("RawSet", "CursorSize", value); } }
+        public override Size BufferSize { get { return Size("BufferSize"); } set { HostCall.Call("RawSet", "BufferSize", value.Width, value.Height); } }
+        public override Size WindowSize { get { return Size("WindowSize"); } set { HostCall.Call("RawSet", "WindowSize", value.Width, value.Height); } }
         public override Size MaxWindowSize { get { return Size("MaxWindowSize"); } }
         public override Size MaxPhysicalWindowSize { get { return Size("MaxPhysicalWindowSize"); } }
         public override bool KeyAvailable { get { return bool.Parse(Get("KeyAvailable")[2]); } }
@@ -135,10 +134,27 @@ namespace PowerShellEngine
         public override void FlushInputBuffer() { HostCall.Call("FlushInputBuffer"); }
         public override void SetBufferContents(Rectangle rectangle, BufferCell fill)
         {
-            HostCall.Call("SetBufferContents", rectangle.Left, rectangle.Top, rectangle.Right, rectangle.Bottom, fill.Character, fill.ForegroundColor, fill.BackgroundColor);
+            HostCall.Call(new object[] { "SetBufferContents", rectangle.Left, rectangle.Top, rectangle.Right, rectangle.Bottom }.Concat(Cell(fill)).ToArray());
         }
-        public override void SetBufferContents(Coordinates origin, BufferCell[,] contents) { }
-        public override BufferCell[,] GetBufferContents(Rectangle rectangle) { return new BufferCell[0, 0]; }
-        public override void ScrollBufferContents(Rectangle source, Coordinates destination, Rectangle clip, BufferCell fill) { }
+        public override void SetBufferContents(Coordinates origin, BufferCell[,] contents)
+        {
+            HostCall.Call(new object[] { "SetBufferContentsAt", origin.X, origin.Y, contents.GetLength(0), contents.GetLength(1) }.Concat(contents.Cast<BufferCell>().SelectMany(Cell)).ToArray());
+        }
+        public override BufferCell[,] GetBufferContents(Rectangle rectangle)
+        {
+            string[] r = HostCall.Call("GetBufferContents", rectangle.Left, rectangle.Top, rectangle.Right, rectangle.Bottom);
+            BufferCell[,] cells = new BufferCell[int.Parse(r[2]), int.Parse(r[3])];
+            for (int i = 0; i < cells.Length; i++)
+                cells[i / cells.GetLength(1), i % cells.GetLength(1)] = new BufferCell(r[4 + 4 * i].Length > 0 ? r[4 + 4 * i][0] : ' ',
+                    (ConsoleColor)Enum.Parse(typeof(ConsoleColor), r[5 + 4 * i]), (ConsoleColor)Enum.Parse(typeof(ConsoleColor), r[6 + 4 * i]), (BufferCellType)Enum.Parse(typeof(BufferCellType), r[7 + 4 * i]));
+            return cells;
+        }
+        public override void ScrollBufferContents(Rectangle source, Coordinates destination, Rectangle clip, BufferCell fill)
+        {
+            HostCall.Call(new object[] { "ScrollBufferContents", source.Left, source.Top, source.Right, source.Bottom, destination.X, destination.Y, clip.Left, clip.Top, clip.Right, clip.Bottom }.Concat(Cell(fill)).ToArray());
+        }
+
+        /// <summary>A cell crosses as character, foreground, background, cell type.</summary>
+        private static object[] Cell(BufferCell cell) { return new object[] { cell.Character, cell.ForegroundColor, cell.BackgroundColor, cell.BufferCellType }; }
     }
 }

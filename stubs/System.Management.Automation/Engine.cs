@@ -191,6 +191,9 @@ namespace System.Management.Automation.Runspaces
                     case "State": Deliver(m[2], m.Skip(2).ToArray()); break;
                     case "Name": result.Add(host.Name); break;
                     case "Version": result.Add(host.Version); break;
+                    case "InstanceId": result.Add(host.InstanceId); break;
+                    case "CurrentCulture": result.Add(host.CurrentCulture.Name); break;
+                    case "CurrentUICulture": result.Add(host.CurrentUICulture.Name); break;
                     case "SetShouldExit": host.SetShouldExit(int.Parse(m[3])); break;
                     case "Invoke": Codec.Invoke(m, result); break;
                     case "Write": ui.Write(m[3]); break;
@@ -222,17 +225,29 @@ namespace System.Management.Automation.Runspaces
                         break;
                     case "RawSet":
                         PropertyInfo property = typeof(PSHostRawUserInterface).GetProperty(m[3]);
-                        property.SetValue(ui.RawUI, property.PropertyType == typeof(Coordinates) ? new Coordinates(int.Parse(m[4]), int.Parse(m[5]))
-                            : property.PropertyType == typeof(ConsoleColor) ? (object)Color(m[4]) : m[4], null);
+                        Type type = property.PropertyType;
+                        property.SetValue(ui.RawUI, type == typeof(Coordinates) ? new Coordinates(int.Parse(m[4]), int.Parse(m[5]))
+                            : type == typeof(Size) ? new Size(int.Parse(m[4]), int.Parse(m[5])) : type == typeof(int) ? int.Parse(m[4])
+                            : type == typeof(ConsoleColor) ? (object)Color(m[4]) : m[4], null);
                         break;
                     case "ReadKey":
                         KeyInfo key = ui.RawUI.ReadKey((ReadKeyOptions)int.Parse(m[3]));
                         result.AddRange(new object[] { key.VirtualKeyCode, key.Character == '\0' ? "" : key.Character.ToString(), (int)key.ControlKeyState, key.KeyDown });
                         break;
                     case "FlushInputBuffer": ui.RawUI.FlushInputBuffer(); break;
-                    case "SetBufferContents":
-                        ui.RawUI.SetBufferContents(new Rectangle(int.Parse(m[3]), int.Parse(m[4]), int.Parse(m[5]), int.Parse(m[6])),
-                            new BufferCell(m[7].Length > 0 ? m[7][0] : ' ', Color(m[8]), Color(m[9]), BufferCellType.Complete));
+                    case "SetBufferContents": ui.RawUI.SetBufferContents(Rect(m, 3), Cell(m, 7)); break;
+                    case "SetBufferContentsAt":
+                        BufferCell[,] contents = new BufferCell[int.Parse(m[5]), int.Parse(m[6])];
+                        for (int i = 0; i < contents.Length; i++) contents[i / contents.GetLength(1), i % contents.GetLength(1)] = Cell(m, 7 + 4 * i);
+                        ui.RawUI.SetBufferContents(new Coordinates(int.Parse(m[3]), int.Parse(m[4])), contents);
+                        break;
+                    case "GetBufferContents":
+                        BufferCell[,] cells = ui.RawUI.GetBufferContents(Rect(m, 3));
+                        result.AddRange(new object[] { cells.GetLength(0), cells.GetLength(1) });
+                        foreach (BufferCell cell in cells) result.AddRange(new object[] { cell.Character, cell.ForegroundColor, cell.BackgroundColor, cell.BufferCellType });
+                        break;
+                    case "ScrollBufferContents":
+                        ui.RawUI.ScrollBufferContents(Rect(m, 3), new Coordinates(int.Parse(m[7]), int.Parse(m[8])), Rect(m, 9), Cell(m, 13));
                         break;
                 }
             }
@@ -244,6 +259,13 @@ namespace System.Management.Automation.Runspaces
         }
 
         private static ConsoleColor Color(string name) { return (ConsoleColor)Enum.Parse(typeof(ConsoleColor), name); }
+        private static Rectangle Rect(string[] m, int at) { return new Rectangle(int.Parse(m[at]), int.Parse(m[at + 1]), int.Parse(m[at + 2]), int.Parse(m[at + 3])); }
+
+        /// <summary>A cell: character, foreground, background, cell type.</summary>
+        private static BufferCell Cell(string[] m, int at)
+        {
+            return new BufferCell(m[at].Length > 0 ? m[at][0] : ' ', Color(m[at + 1]), Color(m[at + 2]), (BufferCellType)Enum.Parse(typeof(BufferCellType), m[at + 3]));
+        }
     }
 
     /// <summary>Values as the engine sends them (see the engine's Codec).</summary>
