@@ -7,16 +7,16 @@ using System.Runtime.InteropServices.ComTypes;
 
 namespace ActiveScriptLibLib
 {
-	public enum BREAKREASON { BREAKREASON_STEP, BREAKREASON_BREAKPOINT, BREAKREASON_DEBUGGER_BLOCK, BREAKREASON_HOST_INITIATED, BREAKREASON_LANGUAGE_INITIATED, BREAKREASON_DEBUGGER_HALT, BREAKREASON_ERROR, BREAKREASON_JIT }
+	public enum BREAKREASON { BREAKREASON_STEP, BREAKREASON_BREAKPOINT, BREAKREASON_DEBUGGER_HALT, BREAKREASON_ERROR }
 
-	public enum BREAKRESUME_ACTION { BREAKRESUMEACTION_ABORT, BREAKRESUMEACTION_CONTINUE, BREAKRESUMEACTION_STEP_INTO, BREAKRESUMEACTION_STEP_OVER, BREAKRESUMEACTION_STEP_OUT, BREAKRESUMEACTION_IGNORE }
+	public enum BREAKRESUME_ACTION { BREAKRESUMEACTION_ABORT, BREAKRESUMEACTION_CONTINUE, BREAKRESUMEACTION_STEP_INTO, BREAKRESUMEACTION_STEP_OVER, BREAKRESUMEACTION_STEP_OUT }
 
-	public enum ERRORRESUMEACTION { ERRORRESUMEACTION_ReexecuteErrorStatement, ERRORRESUMEACTION_AbortCallAndReturnErrorToCaller, ERRORRESUMEACTION_SkipErrorStatement }
+	public enum ERRORRESUMEACTION { ERRORRESUMEACTION_SkipErrorStatement }
 
 	public enum BREAKPOINT_STATE { BREAKPOINT_DELETED, BREAKPOINT_DISABLED, BREAKPOINT_ENABLED }
 
 	[Flags]
-	public enum APPBREAKFLAGS { APPBREAKFLAG_DEBUGGER_BLOCK = 1, APPBREAKFLAG_DEBUGGER_HALT = 2, APPBREAKFLAG_STEP = 0x10000 }
+	public enum APPBREAKFLAGS { }
 
 	[Flags]
 	public enum DBGPROP_INFO_FLAGS { DBGPROP_INFO_NAME = 1, DBGPROP_INFO_TYPE = 2, DBGPROP_INFO_VALUE = 4, DBGPROP_INFO_FULLNAME = 0x20, DBGPROP_INFO_ATTRIBUTES = 8, DBGPROP_INFO_DEBUGPROP = 0x10 }
@@ -25,9 +25,6 @@ namespace ActiveScriptLibLib
 	{
 		public IDebugStackFrame pdsf;
 		public uint dwMin;
-		public uint dwLim;
-		public int fFinal;
-		public object punkFinal;
 	}
 
 	public struct DebugPropertyInfo
@@ -37,23 +34,16 @@ namespace ActiveScriptLibLib
 		public string Type;
 		public string Value;
 		public string FullName;
-		public uint Attributes;
 		public IDebugProperty DebugProp;
 	}
 
 	public interface IApplicationDebugger
 	{
-		void QueryAlive();
-		void CreateInstanceAtDebugger(ref Guid rclsid, object pUnkOuter, uint dwClsContext, ref Guid riid, out object ppvObject);
-		void onDebugOutput(string pstr);
 		void onHandleBreakPoint(IRemoteDebugApplicationThread prpt, BREAKREASON br, IActiveScriptErrorDebug pError);
-		void onClose();
-		void onDebuggerEvent(ref Guid riid, object punk);
 	}
 
 	public interface IDebugSessionProvider
 	{
-		void StartDebugSession(IRemoteDebugApplication pda);
 	}
 
 	public interface IMachineDebugManagerEvents
@@ -64,16 +54,6 @@ namespace ActiveScriptLibLib
 
 	public interface IRemoteDebugApplicationEvents
 	{
-		void OnConnectDebugger(IApplicationDebugger pad);
-		void OnDisconnectDebugger();
-		void OnSetName(string pstrName);
-		void OnDebugOutput(string pstr);
-		void OnClose();
-		void OnEnterBreakPoint(IRemoteDebugApplicationThread prdat);
-		void OnLeaveBreakPoint(IRemoteDebugApplicationThread prdat);
-		void OnCreateThread(IRemoteDebugApplicationThread prdat);
-		void OnDestroyThread(IRemoteDebugApplicationThread prdat);
-		void OnBreakFlagChange(APPBREAKFLAGS abf, IRemoteDebugApplicationThread prdatSteppingThread);
 	}
 
 	public interface IRemoteDebugApplication

@@ -79,7 +79,7 @@ namespace PowerShellEngine
         public override void WriteWarningLine(string message) { HostCall.Call("WriteWarningLine", message); }
         public override void WriteProgress(long sourceId, ProgressRecord record)
         {
-            HostCall.Call("WriteProgress", sourceId, record.ActivityId, record.Activity, record.StatusDescription, record.PercentComplete);
+            HostCall.Call("WriteProgress", sourceId, record.Activity, record.StatusDescription, record.PercentComplete);
         }
 
         public override Dictionary<string, PSObject> Prompt(string caption, string message, Collection<FieldDescription> descriptions)

@@ -221,7 +221,7 @@ namespace PowerShellEngine
         }
 
         /// <summary>n: null; p type text: a primitive; e ...: an error record; a count values: an array;
-        /// o type text count (name membertype value)*: any other object, its properties to the given depth.</summary>
+        /// o text count (name membertype value)*: any other object, its properties to the given depth.</summary>
         public static object[] Value(List<object> f, object value, int depth)
         {
             object baseObject = value is PSObject ps ? ps.BaseObject : value;
@@ -242,7 +242,7 @@ namespace PowerShellEngine
             {
                 PSObject o = PSObject.AsPSObject(value);
                 List<PSPropertyInfo> properties = depth > 0 ? o.Properties.Take(50).ToList() : new List<PSPropertyInfo>();
-                f.AddRange(new object[] { "o", o.TypeNames.FirstOrDefault() ?? baseObject.GetType().FullName, Text(o), properties.Count });
+                f.AddRange(new object[] { "o", Text(o), properties.Count });
                 foreach (PSPropertyInfo property in properties)
                 {
                     f.AddRange(new object[] { property.Name, property.MemberType.ToString() });
@@ -260,14 +260,14 @@ namespace PowerShellEngine
             try { return o.ToString(); } catch (Exception e) { return e.Message; }
         }
 
-        /// <summary>e, exception kind, message, details, error id, category, line number, offset, line, command.</summary>
+        /// <summary>e, exception kind, message, details, line number, offset, line, command.</summary>
         public static void Record(List<object> f, ErrorRecord record)
         {
             InvocationInfo info = record.InvocationInfo;
             string kind = record.Exception is ParseException || record.Exception is ParentContainsErrorRecordException && record.FullyQualifiedErrorId.Contains("Parse") ? "ParseException"
                 : record.Exception is CommandNotFoundException ? "CommandNotFoundException"
                 : record.Exception is RuntimeException ? "RuntimeException" : "Exception";
-            f.AddRange(new object[] { "e", kind, record.Exception?.Message ?? "", record.ErrorDetails?.Message ?? "", record.FullyQualifiedErrorId ?? "", record.CategoryInfo.Category.ToString(),
+            f.AddRange(new object[] { "e", kind, record.Exception?.Message ?? "", record.ErrorDetails?.Message ?? "",
                 info?.ScriptLineNumber ?? 0, info?.OffsetInLine ?? 0, info?.Line ?? "", info?.MyCommand?.Name ?? "" });
         }
 

@@ -1,7 +1,7 @@
 // STAND-IN: the connection of a Runspace to its engine process (stubs/PowerShellEngine, the real PowerShell 7),
 // over the process's stdin/stdout in ActiveScriptLibLib.Wire's line encoding. The engine's host calls are made
 // here on the PSHost the project passed to RunspaceFactory.CreateRunspace, each on a thread of its own, and
-// answered; values come back as PSObjects carrying type name, text and first-level properties.
+// answered; values come back as PSObjects carrying text and first-level properties.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -205,7 +205,7 @@ namespace System.Management.Automation.Runspaces
                     case "WriteVerboseLine": ui.WriteVerboseLine(m[3]); break;
                     case "WriteWarningLine": ui.WriteWarningLine(m[3]); break;
                     case "WriteProgress":
-                        ui.WriteProgress(long.Parse(m[3]), new ProgressRecord(int.Parse(m[4]), m[5], m[6]) { PercentComplete = int.Parse(m[7]) });
+                        ui.WriteProgress(long.Parse(m[3]), new ProgressRecord(m[4], m[5]) { PercentComplete = int.Parse(m[6]) });
                         break;
                     case "ReadLine": result.Add(ui.ReadLine()); break;
                     case "Prompt":
@@ -334,9 +334,9 @@ namespace System.Management.Automation.Runspaces
                     for (int n = 0; n < items.Length; n++) items[n] = Decode(f, ref i);
                     return items;
                 default:
-                    string objectType = f[i], text = f[i + 1];
-                    int count = int.Parse(f[i + 2]);
-                    i += 3;
+                    string text = f[i];
+                    int count = int.Parse(f[i + 1]);
+                    i += 2;
                     List<PSMemberInfo> members = new List<PSMemberInfo>();
                     for (int n = 0; n < count; n++)
                     {
@@ -347,25 +347,23 @@ namespace System.Management.Automation.Runspaces
                         object value = Decode(f, ref i);
                         members.Add(new PSMemberInfo(name, memberType, () => value));
                     }
-                    return new PSObject(objectType, text, members);
+                    return new PSObject(text, members);
             }
         }
 
-        /// <summary>e, exception kind, message, details, error id, category, line number, offset, line, command.</summary>
+        /// <summary>e, exception kind, message, details, line number, offset, line, command.</summary>
         public static ErrorRecord Record(string[] f, ref int i)
         {
             string kind = f[i + 1], message = f[i + 2];
             Exception exception = kind == "ParseException" ? new ParseException(message)
                 : kind == "CommandNotFoundException" ? new CommandNotFoundException(message)
                 : kind == "RuntimeException" ? new RuntimeException(message) : new Exception(message);
-            ErrorCategory category;
-            if (!Enum.TryParse(f[i + 5], out category)) category = ErrorCategory.NotSpecified;
-            ErrorRecord record = new ErrorRecord(exception, f[i + 4], category, null);
+            ErrorRecord record = new ErrorRecord(exception, "", ErrorCategory.NotSpecified, null);
             if (f[i + 3].Length > 0) record.ErrorDetails = new ErrorDetails(f[i + 3]);
-            if (f[i + 6] != "0" || f[i + 9].Length > 0)
-                record.InvocationInfo = new InvocationInfo(int.Parse(f[i + 6]), int.Parse(f[i + 7]), f[i + 8], f[i + 9]);
+            if (f[i + 4] != "0" || f[i + 7].Length > 0)
+                record.InvocationInfo = new InvocationInfo(int.Parse(f[i + 4]), int.Parse(f[i + 5]), f[i + 6], f[i + 7]);
             if (exception is RuntimeException) ((RuntimeException)exception).ErrorRecord = record;
-            i += 10;
+            i += 8;
             return record;
         }
     }

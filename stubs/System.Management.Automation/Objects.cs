@@ -1,6 +1,6 @@
 // STAND-IN for Windows PowerShell's object model (PSObject, ErrorRecord, the exceptions, the parse tree that
 // StatementParser reads by reflection): only what the project calls. Objects that come from the engine
-// (stubs/PowerShellEngine) carry their type name, text and first-level properties.
+// (stubs/PowerShellEngine) carry their text and first-level properties.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -12,9 +12,7 @@ namespace System.Management.Automation
     public enum PSMemberTypes
     {
         AliasProperty = 1, CodeProperty = 2, Property = 4, NoteProperty = 8, ScriptProperty = 16,
-        Properties = AliasProperty | CodeProperty | Property | NoteProperty | ScriptProperty,
-        PropertySet = 32, Method = 64, CodeMethod = 128, ScriptMethod = 256, Methods = Method | CodeMethod | ScriptMethod,
-        ParameterizedProperty = 512, MemberSet = 1024, Event = 2048, Dynamic = 4096, All = 8191
+        Properties = AliasProperty | CodeProperty | Property | NoteProperty | ScriptProperty
     }
 
     public class PSMemberInfo
@@ -49,20 +47,17 @@ namespace System.Management.Automation
     {
         private readonly object _baseObject;
         private readonly string _text;
-        // members stay in the process that read them: a copy (another AppDomain) keeps type name and text
+        // members stay in the process that read them: a copy (another AppDomain) keeps the text
         [NonSerialized] private List<PSMemberInfo> _members;
 
         public PSObject(object obj) { _baseObject = obj; }
 
-        /// <summary>An engine object: its type name, text and properties.</summary>
-        internal PSObject(string typeName, string text, List<PSMemberInfo> members)
+        /// <summary>An engine object: its text and properties.</summary>
+        internal PSObject(string text, List<PSMemberInfo> members)
         {
-            TypeName = typeName;
             _text = text;
             _members = members;
         }
-
-        internal string TypeName { get; private set; }
 
         public object BaseObject { get { return _baseObject ?? this; } }
         public object ImmediateBaseObject { get { return BaseObject; } }
@@ -98,13 +93,7 @@ namespace System.Management.Automation
         }
     }
 
-    public enum ErrorCategory
-    {
-        NotSpecified, OpenError, CloseError, DeviceError, DeadlockDetected, InvalidArgument, InvalidData, InvalidOperation,
-        InvalidResult, InvalidType, MetadataError, NotImplemented, NotInstalled, ObjectNotFound, OperationStopped,
-        OperationTimeout, SyntaxError, ParserError, PermissionDenied, ResourceBusy, ResourceExists, ResourceUnavailable,
-        ReadError, WriteError, FromStdErr, SecurityError
-    }
+    public enum ErrorCategory { NotSpecified }
 
     public class ErrorDetails
     {
@@ -140,15 +129,9 @@ namespace System.Management.Automation
         public ErrorRecord(Exception exception, string errorId, ErrorCategory errorCategory, object targetObject)
         {
             Exception = exception;
-            FullyQualifiedErrorId = errorId;
-            Category = errorCategory;
-            TargetObject = targetObject;
         }
 
         public Exception Exception { get; private set; }
-        public string FullyQualifiedErrorId { get; private set; }
-        internal ErrorCategory Category { get; private set; }
-        public object TargetObject { get; private set; }
         public ErrorDetails ErrorDetails { get; set; }
         public InvocationInfo InvocationInfo { get; internal set; }
 
@@ -163,7 +146,6 @@ namespace System.Management.Automation
         private ErrorRecord _errorRecord;
 
         public RuntimeException(string message) : base(message) { }
-        public RuntimeException(string message, Exception innerException) : base(message, innerException) { }
 
         public virtual ErrorRecord ErrorRecord
         {
@@ -230,8 +212,6 @@ namespace System.Management.Automation
     internal class Token
     {
         public int LineNumber;
-        public string TokenText = string.Empty;
-        public string FullText = string.Empty;
     }
 
     internal class FunctionBody { public ParseTreeNode end = new StatementListNode(); }
@@ -244,10 +224,4 @@ namespace System.Management.Automation
     internal class DoWhileStatementNode : ParseTreeNode { }
     internal class FlowControlNode : ParseTreeNode { }
     internal class StatementListNode : ParseTreeNode { }
-}
-
-namespace Microsoft.PowerShell.Commands
-{
-    // the project's files name this namespace
-    internal class NamespaceAnchor { }
 }

@@ -21,10 +21,8 @@ namespace System.Management.Automation.Runspaces
     {
         private readonly List<T> _items = new List<T>();
 
-        public int Count { get { return _items.Count; } }
         public T this[int index] { get { return _items[index]; } }
         public void Append(T item) { _items.Add(item); }
-        public void Append(IEnumerable<T> items) { _items.AddRange(items); }
         /// <summary>Back to the state the configuration was created with: empty.</summary>
         public void Reset() { _items.Clear(); }
         public IEnumerator<T> GetEnumerator() { return _items.GetEnumerator(); }
@@ -56,9 +54,7 @@ namespace System.Management.Automation.Runspaces
 
     public static class RunspaceFactory
     {
-        public static Runspace CreateRunspace() { return CreateRunspace(null, RunspaceConfiguration.Create()); }
         public static Runspace CreateRunspace(PSHost host) { return CreateRunspace(host, RunspaceConfiguration.Create()); }
-        public static Runspace CreateRunspace(RunspaceConfiguration runspaceConfiguration) { return CreateRunspace(null, runspaceConfiguration); }
         public static Runspace CreateRunspace(PSHost host, RunspaceConfiguration runspaceConfiguration) { return new Runspace(host, runspaceConfiguration); }
     }
 
@@ -127,7 +123,6 @@ namespace System.Management.Automation.Runspaces
             SetState(RunspaceState.Opened);
         }
 
-        public Pipeline CreatePipeline() { return new Pipeline(this, false); }
         public Pipeline CreatePipeline(string command) { return CreatePipeline(command, false); }
 
         public Pipeline CreatePipeline(string command, bool addToHistory)
@@ -165,15 +160,13 @@ namespace System.Management.Automation.Runspaces
 
     public class Command
     {
-        public Command(string command, bool isScript, bool useLocalScope)
+        public Command(string command, bool useLocalScope)
         {
             CommandText = command;
-            IsScript = isScript;
             UseLocalScope = useLocalScope;
         }
 
         public string CommandText { get; private set; }
-        public bool IsScript { get; private set; }
         public bool UseLocalScope { get; private set; }
         internal bool MergesErrors { get; private set; }
 
@@ -181,14 +174,12 @@ namespace System.Management.Automation.Runspaces
         {
             MergesErrors = myResult == PipelineResultTypes.Error && toResult == PipelineResultTypes.Output;
         }
-
-        public override string ToString() { return CommandText; }
     }
 
     public class CommandCollection : Collection<Command>
     {
         public void AddScript(string scriptContents) { AddScript(scriptContents, false); }
-        public void AddScript(string scriptContents, bool useLocalScope) { Add(new Command(scriptContents, true, useLocalScope)); }
+        public void AddScript(string scriptContents, bool useLocalScope) { Add(new Command(scriptContents, useLocalScope)); }
     }
 
     public class PipelineReader<T>
@@ -199,8 +190,6 @@ namespace System.Management.Automation.Runspaces
         public event EventHandler DataReady;
 
         public int Count { get { lock (_items) return _items.Count; } }
-        public bool IsOpen { get { return _open; } }
-        public bool EndOfPipeline { get { return !_open && Count == 0; } }
         public void Close() { _open = false; }
 
         public Collection<T> NonBlockingRead()
@@ -286,12 +275,6 @@ namespace System.Management.Automation.Runspaces
         public void StopAsync()
         {
             if (Id != null && !_done.WaitOne(0)) Runspace.engine.Stop(this);
-        }
-
-        public void Stop()
-        {
-            StopAsync();
-            if (Id != null) _done.WaitOne();
         }
 
         internal void SetState(PipelineState state, Exception reason)
