@@ -144,9 +144,7 @@ namespace PowerShellEngine
         {
             string[] r = HostCall.Call("GetBufferContents", rectangle.Left, rectangle.Top, rectangle.Right, rectangle.Bottom);
             BufferCell[,] cells = new BufferCell[int.Parse(r[2]), int.Parse(r[3])];
-            for (int i = 0; i < cells.Length; i++)
-                cells[i / cells.GetLength(1), i % cells.GetLength(1)] = new BufferCell(r[4 + 4 * i].Length > 0 ? r[4 + 4 * i][0] : ' ',
-                    (ConsoleColor)Enum.Parse(typeof(ConsoleColor), r[5 + 4 * i]), (ConsoleColor)Enum.Parse(typeof(ConsoleColor), r[6 + 4 * i]), (BufferCellType)Enum.Parse(typeof(BufferCellType), r[7 + 4 * i]));
+            for (int i = 0; i < cells.Length; i++) cells[i / cells.GetLength(1), i % cells.GetLength(1)] = Cell(r, 4 + 4 * i);
             return cells;
         }
         public override void ScrollBufferContents(Rectangle source, Coordinates destination, Rectangle clip, BufferCell fill)
@@ -156,5 +154,9 @@ namespace PowerShellEngine
 
         /// <summary>A cell crosses as character, foreground, background, cell type.</summary>
         private static object[] Cell(BufferCell cell) { return new object[] { cell.Character, cell.ForegroundColor, cell.BackgroundColor, cell.BufferCellType }; }
+        private static BufferCell Cell(string[] r, int at)
+        {
+            return new BufferCell(r[at].Length > 0 ? r[at][0] : ' ', Enum.Parse<ConsoleColor>(r[at + 1]), Enum.Parse<ConsoleColor>(r[at + 2]), Enum.Parse<BufferCellType>(r[at + 3]));
+        }
     }
 }
