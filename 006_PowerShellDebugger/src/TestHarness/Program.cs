@@ -35,11 +35,14 @@ namespace PowerShellDebugger
             PSDebugger debugger = new PSDebugger(null);
             debugger.SourceFile = fileName;
             debugger.GetSource += delegate(IDebugger sender, out string source) { source = File.ReadAllText(fileName); };
+            // once the window is closed its console is disposed: what the session still writes goes nowhere
+            bool closed = false;
+            form.FormClosed += delegate { lock (form) { closed = true; } };
             debugger.WriteToOutPut += delegate(object sender, System.Collections.Generic.List<object> data)
             {
                 foreach (object de in data)
                 {
-                    console.AddDataToOutPut(de);
+                    lock (form) { if (!closed) { console.AddDataToOutPut(de); } }
                 }
             };
             // the harness has no debugger UI: the script goes on at the first statement and after an error
