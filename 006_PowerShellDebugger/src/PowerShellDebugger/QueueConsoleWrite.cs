@@ -40,6 +40,7 @@ namespace PowerShellDebugger
 		
 		public void AddData(ColorData data)
 		{
+			lock (datas)
 			if(live)
             {
                 if (data.Data is System.Management.Automation.PSObject)
@@ -77,7 +78,10 @@ namespace PowerShellDebugger
 		
 		public ColorData GetData()
 		{
-			return ((this.datas.Count == 0) ? null : this.datas.Dequeue());
+			lock (datas)
+			{
+				return ((this.datas.Count == 0) ? null : this.datas.Dequeue());
+			}
 		}
 		
 		public Boolean HaveData()

@@ -505,6 +505,8 @@ namespace PowerShellDebugger
             // there should be an extra interline spacing
             this.CharSize.Height = this.CharSize.Height + 3;
             this.CharSize.Width = e.Graphics.MeasureString("W", this.Font, -1, format).Width;
+            this.AutoScrollMinSize = new Size((int) (this.RawUI.BufferSize.Width*this.CharSize.Width),
+                                              (int) (this.RawUI.BufferSize.Height*this.CharSize.Height));
 
             if (this.RawUI != null)
             {
@@ -1199,6 +1201,12 @@ namespace PowerShellDebugger
 
         private void PSDConsole_CursorAppearanceChanged(object sender, EventArgs e)
         {
+            if (this.InvokeRequired)
+            {
+                this.BeginInvoke(new EventHandler(PSDConsole_CursorAppearanceChanged), new object[] {sender, e});
+                return;
+            }
+
             this.Invalidate();
         }
 
