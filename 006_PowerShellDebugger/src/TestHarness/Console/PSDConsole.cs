@@ -505,11 +505,11 @@ namespace PowerShellDebugger
             // there should be an extra interline spacing
             this.CharSize.Height = this.CharSize.Height + 3;
             this.CharSize.Width = e.Graphics.MeasureString("W", this.Font, -1, format).Width;
-            this.AutoScrollMinSize = new Size((int) (this.RawUI.BufferSize.Width*this.CharSize.Width),
-                                              (int) (this.RawUI.BufferSize.Height*this.CharSize.Height));
 
             if (this.RawUI != null)
             {
+                this.AutoScrollMinSize = new Size((int) (this.RawUI.BufferSize.Width*this.CharSize.Width),
+                                                  (int) (this.RawUI.BufferSize.Height*this.CharSize.Height));
                 RectangleF clipRect = e.ClipRectangle;
                 clipRect.Offset(-this.AutoScrollPosition.X, -this.AutoScrollPosition.Y);
                 Rectangle psRect = this.DrawRectToPSRect(clipRect);
