@@ -190,6 +190,30 @@ namespace Tests
         }
 
         [Fact]
+        public void ASessionWhoseScriptHostCannotStartIsAbortedAndNoLongerRunning()
+        {
+            string path = Environment.GetEnvironmentVariable("PATH"), folder = Environment.CurrentDirectory;
+            System.Threading.ManualResetEvent aborted = new System.Threading.ManualResetEvent(false);
+            debugger.OnDebugAborted += (s, e) => aborted.Set();
+            debugger.Fire_OnDebugStarting();
+            // no cscript.exe on the PATH nor in the current folder
+            Environment.SetEnvironmentVariable("PATH", Path.GetTempPath());
+            Environment.CurrentDirectory = Path.GetTempPath();
+            try
+            {
+                debugger.StartDebugger(WriteScript("WScript.Echo 1\n"), null, true);
+                Assert.True(aborted.WaitOne(20000));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+                Environment.CurrentDirectory = folder;
+            }
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => !debugger.IsRunning, 5000));
+            Assert.Null(debugger.BreakInfo);
+        }
+
+        [Fact]
         public void RunsAFileWithArgumentsAndCodeWithoutStopping()
         {
             debugger.BreakPointsManager.SetBreakPoint(0);

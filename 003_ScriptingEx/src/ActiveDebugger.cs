@@ -235,13 +235,15 @@ namespace Debugger.ScriptingEx
                 SetupMdm();
                 SrcCode = new SourceCodeHelper(e.DebuggingInfo.SrcCode, DebuggerActive);
                 _BreakPointsSet = false;
-                _BreakPointEventsAdded = false;
                 ShellWScript(e);
                 ReleaseMdm();
                 Fire_OnDebugFinished();
             }
             catch {
+                if (_MdmCP != null) ReleaseMdm();
                 Fire_OnDebugAborted();
+                _Running = false;
+                SetBreakInfo(null);
             }
             finally {
                 _debugDoc = null;
@@ -261,6 +263,7 @@ namespace Debugger.ScriptingEx
         private void ReleaseMdm()
         {
             _MdmCP.Unadvise(_MdmSinkCookie);
+            _MdmCP = null;
         }
 
         private void ShellWScript(DebbuggingThreadDeployedEventArgs e)
@@ -280,28 +283,33 @@ namespace Debugger.ScriptingEx
                 _sScriptFile = e.DebuggingInfo.FileName;
             }
 
-            _wsProcess = new Process();
-            _wsProcess.StartInfo.Arguments = "/D /E:vbs \"" + _sScriptFile + "\"";
-            if (e.DebuggingInfo.Arguments != null)
-            {
-                _wsProcess.StartInfo.Arguments = _wsProcess.StartInfo.Arguments + " " + e.DebuggingInfo.Arguments;
+            try {
+                _wsProcess = new Process();
+                _wsProcess.StartInfo.Arguments = "/D /E:vbs \"" + _sScriptFile + "\"";
+                if (e.DebuggingInfo.Arguments != null)
+                {
+                    _wsProcess.StartInfo.Arguments = _wsProcess.StartInfo.Arguments + " " + e.DebuggingInfo.Arguments;
+                }
+                _wsProcess.StartInfo.FileName = _sScriptHostPath;
+                _wsProcess.StartInfo.Verb = "open";
+                _wsProcess.StartInfo.UseShellExecute = false;
+                _wsProcess.StartInfo.RedirectStandardInput = true;
+                _wsProcess.StartInfo.RedirectStandardOutput = true;
+                _wsProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                _wsProcess.StartInfo.CreateNoWindow = true;
+                _wsProcess.StartInfo.ErrorDialog = false;
+                _wsProcess.OutputDataReceived += _wsProcess_OutputDataReceived;
+                _wsProcess.Start();
+                _wsProcess.BeginOutputReadLine();
+                _wsProcess.StandardInput.Write("\r\n");
+                _wsProcess.WaitForExit();
             }
-            _wsProcess.StartInfo.FileName = _sScriptHostPath;
-            _wsProcess.StartInfo.Verb = "open";
-            _wsProcess.StartInfo.UseShellExecute = false;
-            _wsProcess.StartInfo.RedirectStandardInput = true;
-            _wsProcess.StartInfo.RedirectStandardOutput = true;
-            _wsProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-            _wsProcess.StartInfo.CreateNoWindow = true;
-            _wsProcess.StartInfo.ErrorDialog = false;
-            _wsProcess.OutputDataReceived += _wsProcess_OutputDataReceived;
-            _wsProcess.Start();
-            _wsProcess.BeginOutputReadLine();
-            _wsProcess.StandardInput.Write("\r\n");
-            _wsProcess.WaitForExit();
-            if (bDeleteFile)
-            {
-                File.Delete(_sScriptFile);
+            finally {
+                _wsProcess.Dispose();
+                if (bDeleteFile)
+                {
+                    File.Delete(_sScriptFile);
+                }
             }
         }
 
@@ -346,7 +354,7 @@ namespace Debugger.ScriptingEx
                         pdcc.GetDocumentContext(out documentContext);
                         documentContext.GetDocument(out _debugDoc);
                     }
-                } while (actual != 1);
+                } while (actual == 1 && _debugDoc == null);
             }
 
             switch (br)

@@ -42,6 +42,7 @@ namespace ActiveScriptLibLib
 			}
 			catch (SocketException) { }
 			catch (ObjectDisposedException) { }
+			catch (InvalidOperationException) { } // stopped before it listened
 		}
 
 		public void FindConnectionPoint(ref Guid riid, out IConnectionPoint ppCP) { ppCP = this; }
