@@ -17,7 +17,7 @@ namespace Tests
         public void HarnessShowsTheSessionAndReadHostTakesWhatIsTyped()
         {
             string file = Path.Combine(Path.GetTempPath(), "harness" + Guid.NewGuid().ToString("N") + ".ps1");
-            File.WriteAllText(file, "Write-Host 'hello from the script'\n\"x is $(6 * 7)\"\nGet-Item /nonexistent\n$name = Read-Host 'your name'\nWrite-Host \"hi $name\"\n");
+            File.WriteAllText(file, "Write-Host 'hello from the script'\n\"x is $(6 * 7)\"\nGet-Item /nonexistent\n$name = Read-Host 'your name'\nWrite-Host \"hi $name\"\n$key = $host.UI.RawUI.ReadKey('NoEcho,IncludeKeyDown')\nWrite-Host \"key $($key.Character)\"\n");
             Form form = null;
             ManualResetEvent shown = new ManualResetEvent(false);
             // the console raises RequestFocus on its own thread right before it queues a read
@@ -40,11 +40,17 @@ namespace Tests
                 console.PSDDebugger.DebugEnded += (s, e) => { if (e != Debugger.Common.DebuggerStateChangedEventArgs.Empty) finished.Set(); };
                 Assert.Contains("your name:", WaitFor(console, "your name:"));
                 Assert.True(reading.WaitOne(30000), "the console took no read");
+                reading.Reset();
                 form.Invoke((MethodInvoker)delegate { });
                 // typed on the X display, as its user would (xdotool)
                 Process.Start("xdotool", "search --name " + Path.GetFileName(file) + " windowfocus type --delay 50 Alice").WaitForExit();
                 Process.Start("xdotool", "key Return").WaitForExit();
                 string[] lines = WaitFor(console, "hi Alice").Split('\n');
+                // a key read takes the key's own character
+                Assert.True(reading.WaitOne(30000), "the console took no key read");
+                form.Invoke((MethodInvoker)delegate { });
+                Process.Start("xdotool", "key a").WaitForExit();
+                Assert.Contains("key a", WaitFor(console, "key a").Split('\n'));
 
                 Assert.StartsWith("welleLio PowerShell Debugger Console", lines[0]);
                 Assert.Contains("hello from the script", lines);

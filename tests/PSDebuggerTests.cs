@@ -113,10 +113,13 @@ namespace Tests
             Assert.True(hit.Execute("$x = 20"));
             Assert.False(hit.Execute("Get-Item /nonexistent"));
             Assert.Equal("hi Ann\n", output);
+            ICollection<IMember> locals = hit.LocalMembers;
 
             debugger.ProcessCommand(BarCommand.Resume);
             Ended();
             Assert.Equal("hi Ann\ny=40\n", output);
+            // a variable the IDE kept from the stop still reads once the script has gone on
+            Assert.Equal("20", Value(locals, "x"));
             Assert.Equal(new[] { "added 9", "starting", "started" }, events.Distinct());
             Assert.False(debugger.IsRunning());
         }
@@ -139,6 +142,17 @@ namespace Tests
             debugger.RemoveBreakpoint(10);
             Assert.False(debugger.GetBreakpoints().Single(b => b.LineNumber == 5).Enabled);
             Assert.Equal(new[] { "added 1", "added 8", "removed 8", "added 10", "added 5", "removed 10" }, events.Where(e => e.StartsWith("added") || e.StartsWith("removed")));
+            debugger.ProcessCommand(BarCommand.Resume);
+            Ended();
+
+            // the script edited between two runs: line 10 is no longer code, line 1 is
+            source = Script.Replace("# comment", "$z = 1").Replace("\"y=$y\"", "# done");
+            debugger.AddBreakpoint(10);
+            ended.Reset();
+            finished.Reset();
+            debugger.ProcessCommand(BarCommand.Start);
+            Assert.Equal(1, Next<IBreakPointInfo>().Location.LineNumber);
+            Assert.Equal(new[] { true, false, false }, debugger.GetBreakpoints().OrderBy(b => b.LineNumber).Select(b => b.Enabled));
             debugger.ProcessCommand(BarCommand.Resume);
             Ended();
         }

@@ -18,7 +18,6 @@ namespace PowerShellDebugger
 		private readonly BreakpointReason breakpointReason;
 		private readonly Object data;
 		private ThreadSafeValueRead threadSafeValueRead = new ThreadSafeValueRead();
-		private bool fired;
 
 		internal BreakpointInfo(Int32 line, Pipeline pipeline, BreakpointReason breakpointReason)
 			: this(line, pipeline, breakpointReason, null)
@@ -157,13 +156,12 @@ namespace PowerShellDebugger
 		/// </summary>
 		internal void FireBreakpointHitAndWait(Delegate eventHandler, Object sender, Object arg)
 		{
-			this.fired = true;
 			this.threadSafeValueRead.FireBreakpointHitAndWait(eventHandler, sender, this, new object[] { arg });
 		}
 
 		public void Dispose()
 		{
-			if (this.fired && this.threadSafeValueRead != null)
+			if (this.threadSafeValueRead != null)
 			{
 				this.threadSafeValueRead.Dispose();
 			}

@@ -36,6 +36,7 @@ namespace PowerShellDebugger
 		internal ErrorInfo(Int32 line, Pipeline pipeline, BreakpointReason breakpointReason)
 			: this(line, pipeline, breakpointReason, null)
 		{
+			this.breakpointInfo.Dispose();
 			this.breakpointInfo = new BreakpointInfo(line, pipeline, breakpointReason);
 		}
 

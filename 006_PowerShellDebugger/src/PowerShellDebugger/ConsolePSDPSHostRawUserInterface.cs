@@ -240,14 +240,14 @@ namespace PowerShell.Debugger
                 ckos |= ControlKeyStates.ShiftPressed;
             }
 
-            return new KeyInfo((int)cki.Key, cki.KeyChar, ckos, false);
+            return new KeyInfo((int)cki.Key, cki.KeyChar, ckos, true);
         }
 
         public override void ScrollBufferContents(Rectangle source, Coordinates destination, Rectangle clip, BufferCell fill)
         {
             System.Console.MoveBufferArea(
                 source.Left, source.Top,
-                source.Right - source.Left, source.Bottom - source.Top,
+                source.Right - source.Left + 1, source.Bottom - source.Top + 1,
                 destination.X, destination.Y,
                 fill.Character, fill.ForegroundColor, fill.BackgroundColor);
         }

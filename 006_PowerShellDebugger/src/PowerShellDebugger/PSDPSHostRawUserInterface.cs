@@ -327,10 +327,10 @@ namespace PowerShell.Debugger
 		
 		internal void SetCursorPosition(Coordinates newPosition)
 		{
-			if(newPosition.X > this.BufferSize.Width)
+			if(newPosition.X >= this.BufferSize.Width)
 			{
-				newPosition.Y = newPosition.Y + newPosition.X / (this.BufferSize.Width - 1);
-				newPosition.X = newPosition.X % (this.BufferSize.Width - 1);
+				newPosition.Y = newPosition.Y + newPosition.X / this.BufferSize.Width;
+				newPosition.X = newPosition.X % this.BufferSize.Width;
 			}
 			this.cursorPosition = newPosition;
 		}
@@ -351,9 +351,9 @@ namespace PowerShell.Debugger
 			rectangle.Top = ((rectangle.Top == -1) ? 0 : rectangle.Top);
 			rectangle.Right = ((rectangle.Right == -1) ? rectangle.Left + this.BufferSize.Width : rectangle.Right);
 			rectangle.Bottom = ((rectangle.Bottom == -1) ? rectangle.Top + this.BufferSize.Height : rectangle.Bottom);
-			for(int y = rectangle.Top; y < rectangle.Bottom; y++)
+			for(int y = rectangle.Top; y <= rectangle.Bottom; y++)
 			{
-				for(int x = rectangle.Left; x < rectangle.Right; x++)
+				for(int x = rectangle.Left; x <= rectangle.Right; x++)
 				{
 					if(Cells.GetUpperBound(0) >= y)
 					{
@@ -379,7 +379,7 @@ namespace PowerShell.Debugger
 			{
 				for(int x = origin.X; x <= (origin.X + contents.GetUpperBound(1)); x++)
 				{
-					if(y >= Cells.GetLowerBound(0) && x >= Cells.GetLowerBound(1) && Cells.GetUpperBound(0) > y && Cells.GetUpperBound(1) > x)
+					if(y >= Cells.GetLowerBound(0) && x >= Cells.GetLowerBound(1) && Cells.GetUpperBound(0) >= y && Cells.GetUpperBound(1) >= x)
 					{
 						try
 						{
@@ -404,9 +404,9 @@ namespace PowerShell.Debugger
 		
 		internal void ResetCellColors()
 		{
-			for(int y = 0; y < Cells.GetUpperBound(0); y++)
+			for(int y = 0; y <= Cells.GetUpperBound(0); y++)
 			{
-				for(int x = 0; x < Cells.GetUpperBound(1); x++)
+				for(int x = 0; x <= Cells.GetUpperBound(1); x++)
 				{
 					Cells[y, x].ForegroundColor = this.ForegroundColor;
 					Cells[y, x].BackgroundColor = this.BackgroundColor;

@@ -88,7 +88,7 @@ namespace PowerShell.Debugger
         public StatementInfo GetNextStatementInfo(StatementInfo statementInfo)
         {
             int idx = items.IndexOf(statementInfo);
-            if (idx + 1 < items.Count)
+            if (idx >= 0 && idx + 1 < items.Count)
             {
                 return items[idx + 1];
             }

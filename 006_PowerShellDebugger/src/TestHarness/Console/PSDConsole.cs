@@ -37,6 +37,9 @@ namespace PowerShellDebugger
         private SizeF CharSize = new SizeF(10.466471f, 13.8359375f);
         private Queue<ReadKeyArgs> readKeys = new Queue<ReadKeyArgs>();
         private Queue<ReadLineArgs> readLines = new Queue<ReadLineArgs>();
+        // a key-down read waits for its key's character (OnKeyPress), or for the key's release when it has none
+        private ReadKeyArgs keyDownRead;
+        private char keyChar;
 
         private Point StartPoint = new Point(int.MinValue, int.MinValue);
         private Point EndPoint = new Point(int.MinValue, int.MinValue);
@@ -691,6 +694,7 @@ namespace PowerShellDebugger
             {
                 base.OnPaint(e);
             }
+            format.Dispose();
         }
 
         protected override void OnScroll(ScrollEventArgs se)
@@ -801,9 +805,7 @@ namespace PowerShellDebugger
 
         private bool IsEmptySelection()
         {
-            return this.EndPoint.X == this.EndPoint.Y && this.StartPoint.Y == this.StartPoint.X &&
-                   this.StartPoint.X == int.MinValue
-                   && this.EndPoint.X == int.MinValue;
+            return this.StartPoint == this.EndPoint;
         }
 
         private Rectangle SelectionRectangleToPSRect()
@@ -816,6 +818,7 @@ namespace PowerShellDebugger
 
         protected override void OnKeyDown(KeyEventArgs e)
         {
+            this.keyChar = '\0';
             if (this.readKeys.Count > 0 && (this.readKeys.Peek().Options & ReadKeyOptions.IncludeKeyDown) == ReadKeyOptions.IncludeKeyDown)
             {
                 ReadKeyArgs args = this.readKeys.Dequeue();
@@ -832,9 +835,9 @@ namespace PowerShellDebugger
                              ControlKeyStates.LeftAltPressed;
                 }
 
-                args.KeyInfo = new KeyInfo(e.KeyValue, (char) e.KeyCode, state, true);
+                args.KeyInfo = new KeyInfo(e.KeyValue, '\0', state, true);
 
-                args.Resume();
+                this.keyDownRead = args;
                 e.Handled = true;
             }
             base.OnKeyDown(e);
@@ -885,7 +888,16 @@ namespace PowerShellDebugger
 
         protected override void OnKeyPress(KeyPressEventArgs e)
         {
-            if (this.readLines.Count > 0)
+            this.keyChar = e.KeyChar;
+            if (this.keyDownRead != null)
+            {
+                KeyInfo keyInfo = this.keyDownRead.KeyInfo;
+                this.keyDownRead.KeyInfo = new KeyInfo(keyInfo.VirtualKeyCode, e.KeyChar, keyInfo.ControlKeyState, true);
+                this.keyDownRead.Resume();
+                this.keyDownRead = null;
+                e.Handled = true;
+            }
+            else if (this.readLines.Count > 0)
             {
                 ReadLineArgs readLineArgs = this.readLines.Peek();
 
@@ -903,6 +915,11 @@ namespace PowerShellDebugger
 
         protected override void OnKeyUp(KeyEventArgs e)
         {
+            if (this.keyDownRead != null)
+            {
+                this.keyDownRead.Resume();
+                this.keyDownRead = null;
+            }
             if (this.readKeys.Count > 0 && (this.readKeys.Peek().Options & ReadKeyOptions.IncludeKeyUp) == ReadKeyOptions.IncludeKeyUp)
             {
                 ReadKeyArgs args = this.readKeys.Dequeue();
@@ -919,7 +936,7 @@ namespace PowerShellDebugger
                              ControlKeyStates.LeftAltPressed;
                 }
 
-                args.KeyInfo = new KeyInfo(e.KeyValue, (char) e.KeyCode, state, false);
+                args.KeyInfo = new KeyInfo(e.KeyValue, this.keyChar, state, false);
 
                 args.Resume();
                 e.Handled = true;

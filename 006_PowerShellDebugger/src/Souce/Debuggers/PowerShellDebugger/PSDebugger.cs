@@ -402,7 +402,7 @@ namespace PowerShell.Debugger {
           string script = (string)obj;
           if (script.StartsWith(Environment.NewLine[0].ToString()))
           {
-            script = "#" + script.Substring(1);
+            script = "#" + script;
           }
           scriptLines = script.Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
           if (!string.IsNullOrEmpty(this.SourceFile))
@@ -462,6 +462,7 @@ namespace PowerShell.Debugger {
           StatementParser.GetAllStatements(astss, statementInfos);
           statementInfos.GetFlattish();
 
+          this.codeLines.Clear();
           foreach (StatementInfo info in statementInfos.GetFlattish())
           {
             this.codeLines.Add(info.LineNumber);
@@ -561,7 +562,7 @@ namespace PowerShell.Debugger {
               pipeline.Dispose();
               pipeline = null;
               runspace.CloseAsync();
-              while (runspace.RunspaceStateInfo.State != RunspaceState.Closed)
+              while (runspace.RunspaceStateInfo.State != RunspaceState.Closed && runspace.RunspaceStateInfo.State != RunspaceState.Broken)
               {
                 System.Threading.Thread.Sleep(100);
               }
@@ -603,7 +604,10 @@ namespace PowerShell.Debugger {
         }
         catch (TargetInvocationException e)
         {
-          pipeline.SetPipelineSessionState = true;
+          if (pipeline != null)
+          {
+            pipeline.SetPipelineSessionState = true;
+          }
           ErrorRecord errRecord = new ErrorRecord(e.InnerException, string.Empty, ErrorCategory.NotSpecified, this);
           errRecord.ErrorDetails = new ErrorDetails(e.Message);
 
@@ -749,7 +753,6 @@ namespace PowerShell.Debugger {
       string script = null;
       FireGetSource(this, out script);
 
-      string tmpFilePath = Path.GetTempFileName();
       string tempFilePath = null;
       bool isTempFile = false;
       try

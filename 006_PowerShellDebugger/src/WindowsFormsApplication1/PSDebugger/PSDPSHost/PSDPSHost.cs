@@ -35,8 +35,8 @@ namespace PowerShell.Debugger
     /// </summary>
     internal event BreakpointHitEventHandler BreakpointHit
     {
-        add { breakpointHit += value; }
-        remove { breakpointHit -= value; }
+        add { breakpointHit += value; if (myPSHostUserInterface != null) myPSHostUserInterface.BreakpointHit += value; }
+        remove { breakpointHit -= value; if (myPSHostUserInterface != null) myPSHostUserInterface.BreakpointHit -= value; }
     }
 
     private ResumeFromBreakpointEventHandler resumeFromBreakpointHandler;
@@ -61,8 +61,8 @@ namespace PowerShell.Debugger
     /// </summary>
     internal event ResumeFromBreakpointEventHandler ResumeFromBreakpoint
     {
-        add { resumeFromBreakpoint += value; }
-        remove { resumeFromBreakpoint -= value; }
+        add { resumeFromBreakpoint += value; if (myPSHostUserInterface != null) myPSHostUserInterface.ResumeFromBreakpoint += value; }
+        remove { resumeFromBreakpoint -= value; if (myPSHostUserInterface != null) myPSHostUserInterface.ResumeFromBreakpoint -= value; }
     }
 
     private WriteToOutPutEventHandler writeToOutPutHandler;
@@ -87,8 +87,8 @@ namespace PowerShell.Debugger
     /// </summary>
     internal event WriteToOutPutEventHandler WriteToOutPut
     {
-        add { writeToOutPut += value; }
-        remove { writeToOutPut -= value; }
+        add { writeToOutPut += value; if (myPSHostUserInterface != null) myPSHostUserInterface.WriteToOutPut += value; }
+        remove { writeToOutPut -= value; if (myPSHostUserInterface != null) myPSHostUserInterface.WriteToOutPut -= value; }
     }
     #endregion
 

@@ -57,16 +57,16 @@ namespace PowerShellDebugger
 
             int handleNumber = 0;
 
-            lock (locker)
-            {
-                InWait = true;
-            }
-
             List<object> invokeParameterList = new List<object>();
             invokeParameterList.Add(sender);
             invokeParameterList.AddRange(EventArgs);
 
+            // a handler that runs on this thread reads values itself; once it has returned, this thread serves the reads
             eventHandler.DynamicInvoke(invokeParameterList.ToArray());
+            lock (locker)
+            {
+                InWait = true;
+            }
             try
             {
                 while ((handleNumber = WaitHandle.WaitAny(waitHandle, 10, true)) != 0)
@@ -96,7 +96,7 @@ namespace PowerShellDebugger
         {
             lock (locker)
             {
-                if (InWait)
+                if (!InWait)
                 {
                     this.value = value;
                     return SetToString();
@@ -172,6 +172,7 @@ namespace PowerShellDebugger
                                     break;
                             }
                         }
+                        typeinfo.ReleaseTypeAttr(typeAttrPtr);
                     }
                 }
                 #endregion
@@ -234,7 +235,7 @@ namespace PowerShellDebugger
         {
             lock (locker)
             {
-                if (InWait)
+                if (!InWait)
                 {
                     this.value = value;
                     GetChildMembers();
@@ -275,7 +276,7 @@ namespace PowerShellDebugger
         {
             lock (locker)
             {
-                if (InWait)
+                if (!InWait)
                 {
                     this.value = value;
                     GetHaveChild();
@@ -396,8 +397,12 @@ namespace PowerShellDebugger
         #region 釋放資源
         public void Dispose()
         {
-            resumeEvent.Close();
+            if (resumeEvent != null)
+            {
+                resumeEvent.Close();
+            }
             resumeEvent = null;
+            WaitEvent.Close();
             foreach (AutoResetEvent autoResetEvent in signalEvents)
             {
                 autoResetEvent.Close();
