@@ -66,7 +66,10 @@ namespace PowerShellDebugger
 		/// </summary>
 		private static Collection<PSObject> Invoke(Pipeline pipeline, string script)
 		{
-			return pipeline.Runspace.CreateNestedPipeline(script, false).Invoke();
+			using (Pipeline nested = pipeline.Runspace.CreateNestedPipeline(script, false))
+			{
+				return nested.Invoke();
+			}
 		}
 
 		private ICollection<IMember> Members(string scope)
@@ -136,9 +139,11 @@ namespace PowerShellDebugger
 		{
 			try
 			{
-				Pipeline nested = this.pipeline.Runspace.CreateNestedPipeline(expression, false);
-				nested.Invoke();
-				return nested.Error.Count == 0;
+				using (Pipeline nested = this.pipeline.Runspace.CreateNestedPipeline(expression, false))
+				{
+					nested.Invoke();
+					return nested.Error.Count == 0;
+				}
 			}
 			catch
 			{

@@ -215,7 +215,7 @@ namespace PowerShellDebugger
             set { base.ForeColor = value; }
         }
 
-        [DefaultValue(typeof (ConsoleColor), "0xEEEDF0")]
+        [DefaultValue(typeof (ConsoleColor), "DarkYellow")]
         public virtual ConsoleColor ForegroundColor
         {
             get { return this.RawUI.ForegroundColor; }
