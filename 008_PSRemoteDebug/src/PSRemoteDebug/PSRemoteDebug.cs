@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using Debugger.Common;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 
 using System.IO;
 using System.Security; 
@@ -21,7 +22,7 @@ namespace PSRemoteDebug
     {
         ISynchronizeInvoke invoker;
         string serverID;
-        static Dictionary<string, RemoteDebuggerServer> servers = new Dictionary<string, RemoteDebuggerServer>();
+        static ConcurrentDictionary<string, RemoteDebuggerServer> servers = new ConcurrentDictionary<string, RemoteDebuggerServer>();
         ClientInstance clientInstance;
         string consoleFileName;
         Process clientProcess;
@@ -71,7 +72,7 @@ namespace PSRemoteDebug
                         doAttach = true;
                     }
 
-                    servers.Add(clientID, this);
+                    ((IDictionary<string, RemoteDebuggerServer>)servers).Add(clientID, this);
 
                     ProcessStartInfo psi = new ProcessStartInfo();
 
@@ -199,7 +200,7 @@ namespace PSRemoteDebug
                     if ( index == 0 )
                     {
                         uri = uri.Remove(0, "RemoteDebuggerClient_#".Length);
-                        servers.Remove(uri);
+                        ((IDictionary<string, RemoteDebuggerServer>)servers).Remove(uri);
                     }
                 }
                 _remoteDebuggerClient = value as RemoteDebuggerClient;

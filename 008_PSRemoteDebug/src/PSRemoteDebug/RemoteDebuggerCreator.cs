@@ -4,6 +4,7 @@ using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Ipc;
 using System.Runtime.Serialization.Formatters;
+using System.Security.Principal;
 using PowerShellDebuggerConsole;
 
 namespace PSRemoteDebug
@@ -23,6 +24,8 @@ namespace PSRemoteDebug
             Hashtable properties = new Hashtable();
             properties["name"] = portName;
             properties["portName"] = portName;
+            // only processes of this user may connect: the formatter below takes any type
+            properties["authorizedGroup"] = WindowsIdentity.GetCurrent().Name;
             BinaryServerFormatterSinkProvider serverProvider = new BinaryServerFormatterSinkProvider();
             // breakpoint infos, members and the clients themselves cross by reference
             serverProvider.TypeFilterLevel = TypeFilterLevel.Full;
