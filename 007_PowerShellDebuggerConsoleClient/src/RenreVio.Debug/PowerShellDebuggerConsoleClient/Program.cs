@@ -32,13 +32,14 @@ namespace PowerShellDebuggerConsole
                 catch (Exception ex)
                 {
                     Console.WriteLine(ex.Message);
+                    Environment.ExitCode = 1;
                 }
 
                 ShowWindowAsync(Process.GetCurrentProcess().MainWindowHandle, /*SW_HIDE*/ 0);
                 System.Threading.Thread.Sleep(500);
             }
 
-            System.Environment.Exit(0);
+            System.Environment.Exit(Environment.ExitCode);
         }
 
         private static void Application_ThreadException(object sender, ThreadExceptionEventArgs e)
