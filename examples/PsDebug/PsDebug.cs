@@ -95,7 +95,9 @@ namespace PsDebug
                     case "eval": Print(new[] { eval(text) ?? "" }); Console.WriteLine(); break;
                     case "exec": Console.WriteLine(exec(text) ? "done" : "failed"); break;
                     case "bp":
-                        int line = int.Parse(text) - 1;
+                        int line;
+                        if (!int.TryParse(text, out line)) goto default;
+                        line--;
                         debugger.ToggleBreakpoint(line);
                         IBreakpointLocation set = debugger.GetBreakpoints().FirstOrDefault(b => b.LineNumber == line);
                         Console.WriteLine(set == null ? "breakpoint removed" : set.Enabled ? "breakpoint set" : "breakpoint set, disabled (no statement there)");

@@ -29,7 +29,7 @@ namespace VbsDebug
             }
             int dashes = Array.IndexOf(args, "--");
             string[] lines = args.Skip(1).Take((dashes < 0 ? args.Length : dashes) - 1).ToArray();
-            string arguments = dashes < 0 ? null : string.Join(" ", args.Skip(dashes + 1).Select(a => "\"" + a + "\""));
+            string arguments = dashes < 0 ? null : string.Join(" ", args.Skip(dashes + 1).Select(a => "\"" + a.Replace("\"", "\\\"") + "\""));
 
             BlockingCollection<BreakPointInfo> stops = new BlockingCollection<BreakPointInfo>();
             CScriptDebugger debugger = new CScriptDebugger(new Host());
@@ -44,6 +44,8 @@ namespace VbsDebug
                 stops.Add(e.BreakPoint);
             };
             debugger.OnDebugFinished += (s, e) => stops.CompleteAdding();
+            // so does an abort, also one of a script host that does not start
+            debugger.OnDebugAborted += (s, e) => stops.CompleteAdding();
 
             debugger.StartDebugger(args[0], arguments, true);
             foreach (BreakPointInfo stop in stops.GetConsumingEnumerable())
@@ -77,7 +79,9 @@ namespace VbsDebug
                     case "eval": Console.WriteLine(info.Eval(words.Length > 1 ? words[1] : "")); break;
                     case "exec": Console.WriteLine(info.Execute(words.Length > 1 ? words[1] : "") ? "done" : "failed"); break;
                     case "bp":
-                        int line = int.Parse(words[1]) - 1;
+                        int line;
+                        if (words.Length < 2 || !int.TryParse(words[1], out line)) goto default;
+                        line--;
                         bool set = debugger.BreakPointsManager.TogleBreakPoint(line) != null && debugger.BreakPointsManager.BreakPoints.Cast<object>().Any(b => ((Debugger.Interfaces.BreakPoints.IBreakPoint)b).LineNumber == line);
                         Console.WriteLine(set ? "breakpoint set" : "breakpoint removed");
                         break;
