@@ -132,9 +132,8 @@ namespace PSRemoteDebug
                     if (ThreadedColseConsoleEvery1Sec == null)
                         ThreadedColseConsoleEvery1Sec = delegate
                         {
-                            while (true)
+                            while (RMStillActive)
                             {
-                                bool active = RMStillActive;
                                 Thread.Sleep(500);
                             }
                         };
