@@ -149,7 +149,7 @@ namespace Debugger.ScriptingEx
 
         public event BreakPoinHitEventHandler OnBreakPointHit;
 
-        private void Fire_OnBreakPoingHit() {
+        private void Fire_OnBreakPointHit() {
             if (OnBreakPointHit != null) {
                 OnBreakPointHit.Invoke(this, new BreakPoinHitEventArgs(this, BreakInfo));
             }
@@ -364,7 +364,7 @@ namespace Debugger.ScriptingEx
                 case BREAKREASON.BREAKREASON_DEBUGGER_HALT:
                     SetBreakPoints();
                     SetBreakInfo(new BreakPointInfo(prpt, pError));
-                    Fire_OnBreakPoingHit();
+                    Fire_OnBreakPointHit();
                     break;
 
                 case BREAKREASON.BREAKREASON_ERROR:

@@ -66,8 +66,8 @@ namespace Debugger.ScriptingEx.Helpers.CodeContext
 			{
 				
 			}
-			if (Marshal.IsComObject(iDebugDocumentText)) System.Runtime.InteropServices.Marshal.ReleaseComObject((IDebugDocumentText) iDebugDocumentText);
-			if (Marshal.IsComObject(iDebugDocumentContext)) System.Runtime.InteropServices.Marshal.ReleaseComObject((IDebugDocumentContext) iDebugDocumentContext);
+			if (Marshal.IsComObject(iDebugDocumentText)) System.Runtime.InteropServices.Marshal.ReleaseComObject(iDebugDocumentText);
+			if (Marshal.IsComObject(iDebugDocumentContext)) System.Runtime.InteropServices.Marshal.ReleaseComObject(iDebugDocumentContext);
 			
 		}
 
