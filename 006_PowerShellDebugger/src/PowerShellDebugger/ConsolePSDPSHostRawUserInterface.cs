@@ -254,7 +254,7 @@ namespace PowerShell.Debugger
 
         public override void SetBufferContents(Rectangle rectangle, BufferCell fill)
         {
-            int rest = rectangle.Right, first = rectangle.Left, bottom = rectangle.Bottom, top = rectangle.Top;
+            int rectangleRight = rectangle.Right, rectangleLeft = rectangle.Left, bottom = rectangle.Bottom, top = rectangle.Top;
 
             ConsoleAPI.CONSOLE_SCREEN_BUFFER_INFO csbi;
             using (Microsoft.Win32.SafeHandles.SafeFileHandle handle = ConsoleAPI.GetBufferInfo(out csbi))
@@ -284,15 +284,15 @@ namespace PowerShell.Debugger
                     ConsoleAPI.FillConsoleOutputAttribute(handle,
                         attr, numberOfCellsToWrite, pos);
                 }
-                else if ((first < bufferWidth) && (top < bufferHeight) &&
-                         (rest >= 0) && (bottom >= 0))
+                else if ((rectangleLeft < bufferWidth) && (top < bufferHeight) &&
+                         (rectangleRight >= 0) && (bottom >= 0))
                 {
                     // The rectangle intersects the buffer.
 
                     // Compute the part of the rectangle that intersects the buffer.
 
-                    int left = Math.Max(0, first);
-                    int right = Math.Min(bufferWidth - 1, rest);
+                    int left = Math.Max(0, rectangleLeft);
+                    int right = Math.Min(bufferWidth - 1, rectangleRight);
                     int numberOfCellsToWrite = (right - left) + 1;
 
                     pos.X = left;

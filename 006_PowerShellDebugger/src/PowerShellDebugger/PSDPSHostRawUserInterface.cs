@@ -60,7 +60,7 @@ namespace PowerShell.Debugger
 			}
 			set
 			{
-				cursorSize = (int)Math.Max(Math.Min(value, 100), 0);
+				cursorSize = Math.Max(Math.Min(value, 100), 0);
 				FireCursorAppearanceChanged();
 			}
 		}
@@ -206,7 +206,7 @@ namespace PowerShell.Debugger
 			}
 			else
 			{
-				return new KeyInfo((int)0, '\0', (ControlKeyStates)0, false);
+				return new KeyInfo(0, '\0', 0, false);
 			}
 		}
 		

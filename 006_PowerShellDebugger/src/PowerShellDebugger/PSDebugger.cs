@@ -99,7 +99,7 @@ namespace PowerShell.Debugger {
           invoker.BeginInvoke(new BreakpointAddedEventHandler(FireBreakpointAdded), new Object[] { this, breakpointLocation }); ;
           return;
         }
-        this.breakpointAdded((object)this, breakpointLocation);
+        this.breakpointAdded(this, breakpointLocation);
       }
     }
 
@@ -130,7 +130,7 @@ namespace PowerShell.Debugger {
           invoker.BeginInvoke(new BreakpointRemovedEventHandler(FireBreakpointRemoved), new Object[] { this, breakpointLocation });
           return;
         }
-        this.breakpointRemoved((object)this, breakpointLocation);
+        this.breakpointRemoved(this, breakpointLocation);
       }
     }
 
@@ -162,7 +162,7 @@ namespace PowerShell.Debugger {
           invoker.BeginInvoke(new BreakpointHitEventHandler(FireBreakpointHit), new Object[] { this, breakpointInfo });
           return;
         }
-        this.breakpointHit((object)this, breakpointInfo);
+        this.breakpointHit(this, breakpointInfo);
       }
     }
     #endregion
@@ -193,7 +193,7 @@ namespace PowerShell.Debugger {
           invoker.BeginInvoke(new ErrorRaisedEventHandler(FireErrorRaised), new Object[] { this, errorInfo });
           return;
         }
-        this.errorRaised((object)this, errorInfo);
+        this.errorRaised(this, errorInfo);
       }
     }
     #endregion
@@ -216,7 +216,7 @@ namespace PowerShell.Debugger {
     }
     internal void FireResumeFromBreakpoint(object sender, IBreakPointInfo breakpointInfo)
     {
-      int index = this.breakpointed.IndexOf((IBreakPointInfo)breakpointInfo);
+      int index = this.breakpointed.IndexOf(breakpointInfo);
       if (index >= 0)
       {
         this.breakpointed.RemoveAt(index);
@@ -229,7 +229,7 @@ namespace PowerShell.Debugger {
           invoker.BeginInvoke(new ResumeFromBreakpointEventHandler(FireResumeFromBreakpoint), new Object[] { this, breakpointInfo });
           return;
         }
-        this.resumeFromBreakpoint((object)this, breakpointInfo);
+        this.resumeFromBreakpoint(this, breakpointInfo);
       }
     }
 
@@ -261,7 +261,7 @@ namespace PowerShell.Debugger {
           invoker.BeginInvoke(new WriteToOutPutEventHandler(FireWriteToOutPut), new Object[] { this, data });
           return;
         }
-        this.writeToOutPut((object)this, data);
+        this.writeToOutPut(this, data);
       }
     }
     internal void AddToOutPut(List<object> data)
@@ -296,7 +296,7 @@ namespace PowerShell.Debugger {
           invoker.BeginInvoke(new WriteToOutPutEventHandler(FireWriteErrorLineToOutPut), new Object[] { this, data });
           return;
         }
-        this.writeErrorLineToOutPut((object)this, data);
+        this.writeErrorLineToOutPut(this, data);
       }
     }
 
@@ -327,7 +327,7 @@ namespace PowerShell.Debugger {
           invoker.BeginInvoke(new DebuggerStateChangedEventHandler(FireDebugEnded), new Object[] { this, e });
           return;
         }
-        this.debugEnded((object)this, e);
+        this.debugEnded(this, e);
       }
     }
     #endregion
@@ -357,7 +357,7 @@ namespace PowerShell.Debugger {
           invoker.BeginInvoke(new DebuggerStateChangedEventHandler(FireDebugStarting), new Object[] { this, e });
           return;
         }
-        this.debugStarting((object)this, e);
+        this.debugStarting(this, e);
       }
     }
     #endregion
@@ -387,7 +387,7 @@ namespace PowerShell.Debugger {
           invoker.BeginInvoke(new DebuggerStateChangedEventHandler(FireDebugStarted), new Object[] { this, e });
           return;
         }
-        this.debugStarted((object)this, e);
+        this.debugStarted(this, e);
       }
     }
     #endregion
@@ -453,17 +453,17 @@ namespace PowerShell.Debugger {
           this.CurrentRunspace = runspace;
 
 
-          object[] astss = StatementParser.StatementsFromRunspace(runspace, script);
+          object[] statements = StatementParser.StatementsFromRunspace(runspace, script);
           if (statementInfos != null)
           {
             statementInfos.Clear();
           }
           statementInfos = new StatementInfoCollection(null);
-          StatementParser.GetAllStatements(astss, statementInfos);
-          statementInfos.GetFlattish();
+          StatementParser.GetAllStatements(statements, statementInfos);
+          statementInfos.GetFlattened();
 
           this.codeLines.Clear();
-          foreach (StatementInfo info in statementInfos.GetFlattish())
+          foreach (StatementInfo info in statementInfos.GetFlattened())
           {
             this.codeLines.Add(info.LineNumber);
           }
@@ -673,7 +673,6 @@ namespace PowerShell.Debugger {
       if (objects.Count > 0)
       {
 
-        List<object> processedList = new List<object>();
         List<ErrorRecord> errorRecords = new List<ErrorRecord>();
         foreach (PSObject current in objects)
         {
@@ -681,12 +680,11 @@ namespace PowerShell.Debugger {
           {
             if (current.BaseObject is ErrorRecord)
             {
-              ErrorRecord eRcord = current.BaseObject as ErrorRecord;
-              if (!(eRcord.Exception is HiddenException))
+              ErrorRecord errorRecord = current.BaseObject as ErrorRecord;
+              if (!(errorRecord.Exception is HiddenException))
               {
-                processedList.Add(new ColorData(System.ConsoleColor.Red, System.ConsoleColor.Black, current));
                 WriteData(new ColorData(System.ConsoleColor.Red, System.ConsoleColor.Black, current));
-                errorRecords.Add(eRcord);
+                errorRecords.Add(errorRecord);
               }
             }
             else
@@ -777,10 +775,9 @@ namespace PowerShell.Debugger {
       }
       tempFilePath = Path.ChangeExtension(tempFilePath, ".ps1");
       isTempFile = true;
-      string script1 = script;
       using (FileStream fs = new FileStream(tempFilePath, FileMode.Create))
       {
-        byte[] bytes = System.Text.Encoding.Default.GetBytes(script1);
+        byte[] bytes = System.Text.Encoding.Default.GetBytes(script);
         fs.Write(bytes, 0, bytes.Length);
         fs.Close();
       }
@@ -1221,7 +1218,6 @@ namespace PowerShell.Debugger {
       if (objects.Count > 0)
       {
 
-        List<object> processedList = new List<object>();
         List<object> processedGeneral = new List<object>();
         List<ErrorRecord> errorRecords = new List<ErrorRecord>();
         foreach (PSObject current in objects)
@@ -1230,12 +1226,11 @@ namespace PowerShell.Debugger {
           {
             if (current.BaseObject is ErrorRecord)
             {
-              ErrorRecord eRcord = current.BaseObject as ErrorRecord;
-              if (!(eRcord.Exception is HiddenException))
+              ErrorRecord errorRecord = current.BaseObject as ErrorRecord;
+              if (!(errorRecord.Exception is HiddenException))
               {
-                processedList.Add(new ColorData(System.ConsoleColor.Red, System.ConsoleColor.Black, eRcord));
                 WriteData(new ColorData(System.ConsoleColor.Red, System.ConsoleColor.Black, current));
-                errorRecords.Add(eRcord);
+                errorRecords.Add(errorRecord);
               }
             }
             else
@@ -1332,7 +1327,7 @@ namespace PowerShell.Debugger {
       // disposing
       if (this.disposed != null)
       {
-        this.disposed((object)this, EventArgs.Empty);
+        this.disposed(this, EventArgs.Empty);
       }
 
       if (psdPSHost != null)

@@ -28,11 +28,11 @@ namespace PowerShell.Debugger
 
         public void AddRange(IEnumerable<StatementInfo> collection)
         {
-            foreach (var item2 in collection)
+            foreach (var item in collection)
             {
-                if (owner != null && item2.Parent == null)
+                if (owner != null && item.Parent == null)
                 {
-                    item2.Parent = owner;
+                    item.Parent = owner;
                 }
             }
             items.AddRange(collection);
@@ -75,7 +75,7 @@ namespace PowerShell.Debugger
 
         public StatementInfo GetFirstOnTheLine(int lineNumber)
         {
-            foreach (var item in GetFlattish())
+            foreach (var item in GetFlattened())
             {
                 if (item.LineNumber == lineNumber)
                 {                   
@@ -98,7 +98,7 @@ namespace PowerShell.Debugger
             }
         }
 
-        public StatementInfoCollection GetFlattish()
+        public StatementInfoCollection GetFlattened()
         {
             StatementInfoCollection retVal = new StatementInfoCollection(owner);
 
@@ -107,7 +107,7 @@ namespace PowerShell.Debugger
                 retVal.Add(item);
                 if (item.Statements != null)
                 {
-                    retVal.AddRange(item.Statements.GetFlattish());
+                    retVal.AddRange(item.Statements.GetFlattened());
                 }
             }
 
@@ -200,7 +200,7 @@ namespace PowerShell.Debugger
 
         public static StatementInfo FromParseTreeNode(object parseTreeNode)
         {
-            int num = (int)ReflectionHelper.GetFieldValue(parseTreeNode, "NodeToken.LineNumber", true);
+            int lineNumber = (int)ReflectionHelper.GetFieldValue(parseTreeNode, "NodeToken.LineNumber", true);
             if (parseTreeNode.GetType().Name == "MethodCallNode")
             {
                 try
@@ -209,21 +209,21 @@ namespace PowerShell.Debugger
                     {
                         string methodName = (string)ReflectionHelper.GetFieldValue(parseTreeNode, "NodeToken.FullText", true);
 
-                        return new StatementInfo(num, true, parseTreeNode.GetType().Name);
+                        return new StatementInfo(lineNumber, true, parseTreeNode.GetType().Name);
                     }
                     else
                     {
                         string methodName = (string)ReflectionHelper.GetFieldValue(parseTreeNode, "NodeToken.TokenText", true);
-                        return new StatementInfo(num, true, parseTreeNode.GetType().Name);
+                        return new StatementInfo(lineNumber, true, parseTreeNode.GetType().Name);
                     }
                 }
                 catch
                 {
                     string methodName = (string)ReflectionHelper.GetFieldValue(parseTreeNode, "NodeToken.TokenText", true);
-                    return new StatementInfo(num, true, parseTreeNode.GetType().Name);
+                    return new StatementInfo(lineNumber, true, parseTreeNode.GetType().Name);
                 }
             }
-            return new StatementInfo(num, false, parseTreeNode.GetType().Name);
+            return new StatementInfo(lineNumber, false, parseTreeNode.GetType().Name);
         }
     }
 }
