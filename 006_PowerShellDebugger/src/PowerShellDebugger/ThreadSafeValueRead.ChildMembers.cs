@@ -35,7 +35,7 @@ namespace PowerShellDebugger
                     case PSMemberTypes.NoteProperty:
                     case PSMemberTypes.ScriptProperty:
                     case PSMemberTypes.Properties:
-                        currentListMemberCollection.Add(new ListMember(psMemberInfo.Name, DelegateCallback(psMemberInfo), this, member.SubLayer + 1, member.HashValue));
+                        currentListMemberCollection.Add(new ListMember(psMemberInfo.Name, ReadMemberValue(psMemberInfo), this, member.SubLayer + 1, member.HashValue));
                         break;
                 }
             }

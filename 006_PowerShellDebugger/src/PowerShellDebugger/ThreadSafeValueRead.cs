@@ -125,7 +125,7 @@ namespace PowerShellDebugger
             return name;
         }
 
-        private ListMemberCollection valToStr(object value)
+        private ListMemberCollection GetComMembers(object value)
         {
             ListMemberCollection list = new ListMemberCollection(this,value);
 
@@ -256,7 +256,7 @@ namespace PowerShellDebugger
 
         private delegate object WorkDelegate(PSMemberInfo arg);
 
-        private object DelegateCallback(PSMemberInfo memberInfo)
+        private object ReadMemberValue(PSMemberInfo memberInfo)
         {
             try
             {

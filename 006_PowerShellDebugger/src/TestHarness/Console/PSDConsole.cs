@@ -349,21 +349,21 @@ namespace PowerShellDebugger
                 }
                 Type consoleLineOutputType = ReflectionHelper.GetHiddenType(typeof (FrontEndCommandBase).Assembly,
                                                                             "ConsoleLineOutput");
-                Type teClass = ReflectionHelper.GetHiddenType(typeof (FrontEndCommandBase).Assembly,
+                Type errorContextType = ReflectionHelper.GetHiddenType(typeof (FrontEndCommandBase).Assembly,
                                                               "TerminatingErrorContext");
 
-                ConstructorInfo[] constructors = teClass.GetConstructors(BindingFlags.Instance | BindingFlags.Public |
+                ConstructorInfo[] constructors = errorContextType.GetConstructors(BindingFlags.Instance | BindingFlags.Public |
                                                                          BindingFlags.NonPublic);
 
                 PSCmdlet cmdlet = Activator.CreateInstance(this.WriteOutRunspace.RunspaceConfiguration.Cmdlets[0].ImplementingType, true) as PSCmdlet;
                 ConstructorInfo constructor = constructors[0];
-                object te = constructor.Invoke(new object[] {null, cmdlet});
+                object errorContext = constructor.Invoke(new object[] {null, cmdlet});
 
                 constructors = consoleLineOutputType.GetConstructors(BindingFlags.Instance | BindingFlags.Public |
                                                                      BindingFlags.NonPublic);
-                object clo = constructors[0].Invoke(new object[] {psHost.UI, false, te});
+                object consoleLineOutput = constructors[0].Invoke(new object[] {psHost.UI, false, errorContext});
 
-                this.outLineOutputCommand.LineOutput = clo;
+                this.outLineOutputCommand.LineOutput = consoleLineOutput;
 
                 this.LiveWriter.AddData(string.Format("welleLio PowerShell Debugger Console {0}{1}Copyright (C) 2008 welleLio, Inc.{1}{1}", Assembly.GetExecutingAssembly().GetName().Version.ToString(), Environment.NewLine));
             }
@@ -372,18 +372,16 @@ namespace PowerShellDebugger
         private void Error_DataReady(object sender, EventArgs e)
         {
             Collection<object> objects = ((PipelineReader<object>)sender).NonBlockingRead();
-            List<object> errors = new List<object>();
             foreach (object o in objects)
             {
                 WriteData(o);
             }
         }
 
-        private void ProcessOutPut1(Collection<PSObject> objects)
+        private void ProcessOutPut(Collection<PSObject> objects)
         {
             if (objects.Count > 0)
             {
-                List<object> errors = new List<object>();
                 foreach (PSObject result in objects)
                 {
                     if (result != null)
@@ -409,7 +407,7 @@ namespace PowerShellDebugger
         {
             Collection<PSObject> objects = ((PipelineReader<PSObject>)sender).NonBlockingRead();
 
-            ProcessOutPut1(objects);
+            ProcessOutPut(objects);
         }
 
         private void WriteData(object de)
@@ -524,15 +522,14 @@ namespace PowerShellDebugger
                 BufferCell[,] cells = this.RawUI.GetBufferContents(psRect);
 
                 Rectangle selRect = this.SelectionRectangleToPSRect();
-                RectangleF selRect1 = this.PSRectToDrawRect(selRect);
 
                 System.Drawing.Rectangle destRect = e.ClipRectangle;
-                using (Bitmap bmp2 = new Bitmap(destRect.Width, destRect.Height, e.Graphics))
+                using (Bitmap bitmap = new Bitmap(destRect.Width, destRect.Height, e.Graphics))
                 {
-                    using (Graphics gr2 = Graphics.FromImage(bmp2))
+                    using (Graphics graphics = Graphics.FromImage(bitmap))
                     {
-                        gr2.TranslateTransform(-destRect.X, -destRect.Y);
-                        gr2.SetClip(destRect, CombineMode.Replace);
+                        graphics.TranslateTransform(-destRect.X, -destRect.Y);
+                        graphics.SetClip(destRect, CombineMode.Replace);
 
                         for (int y = psRect.Top; y < psRect.Bottom; y += 1)
                         {
@@ -580,11 +577,11 @@ namespace PowerShellDebugger
 
                                 using (SolidBrush bb = new SolidBrush(bc1))
                                 {
-                                    gr2.FillRectangle(bb, destRectF);
+                                    graphics.FillRectangle(bb, destRectF);
                                 }
                                 using (SolidBrush foreBrush = new SolidBrush(fc1))
                                 {
-                                    gr2.DrawString(s, this.Font, foreBrush, destRectF, format);
+                                    graphics.DrawString(s, this.Font, foreBrush, destRectF, format);
                                 }
                                 destRectF.X = destRectF.Right;
                                 destRectF.Width = this.CharSize.Width;
@@ -601,23 +598,23 @@ namespace PowerShellDebugger
                                 if (
                                     this.RawUI.CursorPosition.Y != this.LastCaretPosition.Y)
                                 {
-                                    Rectangle fromRect1 =
+                                    Rectangle lastCaretRect =
                                         new Rectangle(this.LastCaretPosition.X, this.LastCaretPosition.Y,
                                                          this.LastCaretPosition.X + 1, this.LastCaretPosition.Y + 1);
-                                    BufferCell[,] newCells = this.RawUI.GetBufferContents(fromRect1);
+                                    BufferCell[,] newCells = this.RawUI.GetBufferContents(lastCaretRect);
                                     if (newCells.Length > 0)
                                     {
-                                        RectangleF curRect = this.PSRectToDrawRect(fromRect1);
+                                        RectangleF curRect = this.PSRectToDrawRect(lastCaretRect);
                                         curRect.Offset(this.AutoScrollPosition.X, this.AutoScrollPosition.Y);
 
-                                        using (SolidBrush bb2 = new SolidBrush(PSDConsole.ConsoleColors[newCells[0, 0].BackgroundColor]))
+                                        using (SolidBrush backBrush = new SolidBrush(PSDConsole.ConsoleColors[newCells[0, 0].BackgroundColor]))
                                         {
-                                            gr2.FillRectangle(bb2, curRect);
+                                            graphics.FillRectangle(backBrush, curRect);
                                         }
 
                                         using (SolidBrush bb = new SolidBrush(PSDConsole.ConsoleColors[newCells[0, 0].ForegroundColor]))
                                         {
-                                            gr2.DrawString(newCells[0, 0].Character.ToString(), this.Font, bb, curRect, format);
+                                            graphics.DrawString(newCells[0, 0].Character.ToString(), this.Font, bb, curRect, format);
                                         }
                                     }
                                 }
@@ -638,14 +635,14 @@ namespace PowerShellDebugger
                                     SolidBrush brush = new SolidBrush(PSDConsole.ConsoleColors[caretCell[0, 0].BackgroundColor])
                                     )
                                 {
-                                    gr2.FillRectangle(brush, caretRect);
+                                    graphics.FillRectangle(brush, caretRect);
                                 }
 
                                 using (
                                     SolidBrush brush = new SolidBrush(PSDConsole.ConsoleColors[caretCell[0, 0].ForegroundColor])
                                     )
                                 {
-                                    gr2.DrawString(caretCell[0, 0].Character.ToString(), this.Font, brush, caretRect, format);
+                                    graphics.DrawString(caretCell[0, 0].Character.ToString(), this.Font, brush, caretRect, format);
                                 }
 
                                 caretRect.Offset(-this.AutoScrollPosition.X, -this.AutoScrollPosition.Y);
@@ -678,16 +675,16 @@ namespace PowerShellDebugger
                                         SolidBrush brush = new SolidBrush(PSDConsole.ConsoleColors[caretCell[0, 0].ForegroundColor])
                                         )
                                     {
-                                        gr2.FillRectangle(brush, rectRect);
+                                        graphics.FillRectangle(brush, rectRect);
                                     }
                                 }
                             }
                         }
 
-                        gr2.Flush();
+                        graphics.Flush();
                     }
 
-                    e.Graphics.DrawImage(bmp2, e.ClipRectangle);
+                    e.Graphics.DrawImage(bitmap, e.ClipRectangle);
                 }
             }
             else
@@ -811,9 +808,9 @@ namespace PowerShellDebugger
         private Rectangle SelectionRectangleToPSRect()
         {
             RectangleF sr = this.SelectionRectangle;
-            Coordinates cr1 = new Coordinates((int) (sr.Left/this.CharSize.Width), (int) (sr.Top/this.CharSize.Height));
-            Coordinates cr2 = new Coordinates((int) (sr.Right/this.CharSize.Width), (int) (sr.Bottom/this.CharSize.Height));
-            return new Rectangle(cr1, cr2);
+            Coordinates topLeft = new Coordinates((int) (sr.Left/this.CharSize.Width), (int) (sr.Top/this.CharSize.Height));
+            Coordinates bottomRight = new Coordinates((int) (sr.Right/this.CharSize.Width), (int) (sr.Bottom/this.CharSize.Height));
+            return new Rectangle(topLeft, bottomRight);
         }
 
         protected override void OnKeyDown(KeyEventArgs e)
@@ -851,12 +848,12 @@ namespace PowerShellDebugger
 
             if (this.OverrideMode && carPosition < readedLineEndPosition)
             {
-                int stPos2 = carPosition - readedLineStartPosition;
+                int index = carPosition - readedLineStartPosition;
 
-                string newReadedLine = readLineArgs.ReadedLine.Substring(0, stPos2);
-                string editedLine = stPos2 + text.Length > readLineArgs.ReadedLine.Length
+                string newReadedLine = readLineArgs.ReadedLine.Substring(0, index);
+                string editedLine = index + text.Length > readLineArgs.ReadedLine.Length
                                     ? string.Empty
-                                    : readLineArgs.ReadedLine.Substring(stPos2 + text.Length);
+                                    : readLineArgs.ReadedLine.Substring(index + text.Length);
 
                 readLineArgs.ReadedLine = newReadedLine + text + editedLine;
                 this.PSDDebugger.PSDPSHost.UI.Write(text);
@@ -954,32 +951,32 @@ namespace PowerShellDebugger
                 {
                     case Keys.Back:
                         {
-                            Coordinates newCor1 = new Coordinates(this.RawUI.CursorPosition.X,
+                            Coordinates cursor = new Coordinates(this.RawUI.CursorPosition.X,
                                                                   this.RawUI.CursorPosition.Y);
-                            int stPos3 = newCor1.X - 1 + newCor1.Y*this.RawUI.BufferSize.Width;
-                            int start3 = readLineArgs.StartPoint.X +
+                            int previousPosition = cursor.X - 1 + cursor.Y*this.RawUI.BufferSize.Width;
+                            int start = readLineArgs.StartPoint.X +
                                          readLineArgs.StartPoint.Y*this.RawUI.BufferSize.Width;
-                            if (stPos3 < start3)
+                            if (previousPosition < start)
                             {
                                 break;
                             }
 
-                            this.RawUI.SetCursorPosition(new Coordinates(stPos3%this.RawUI.BufferSize.Width,
-                                                                      stPos3/this.RawUI.BufferSize.Width));
-                            newCor1 = new Coordinates(this.RawUI.CursorPosition.X, this.RawUI.CursorPosition.Y);
+                            this.RawUI.SetCursorPosition(new Coordinates(previousPosition%this.RawUI.BufferSize.Width,
+                                                                      previousPosition/this.RawUI.BufferSize.Width));
+                            cursor = new Coordinates(this.RawUI.CursorPosition.X, this.RawUI.CursorPosition.Y);
 
-                            int v2 = this.RawUI.CursorPosition.X +
+                            int position = this.RawUI.CursorPosition.X +
                                         this.RawUI.CursorPosition.Y*this.RawUI.BufferSize.Width;
-                            int start2 = readLineArgs.StartPoint.X + readLineArgs.StartPoint.Y*this.RawUI.BufferSize.Width;
-                            int i2 = v2 - start2;
-                            if (i2 >= readLineArgs.ReadedLine.Length || i2 < 0)
+                            int lineStart = readLineArgs.StartPoint.X + readLineArgs.StartPoint.Y*this.RawUI.BufferSize.Width;
+                            int index = position - lineStart;
+                            if (index >= readLineArgs.ReadedLine.Length || index < 0)
                             {
                                 break;
                             }
-                            readLineArgs.ReadedLine = readLineArgs.ReadedLine.Remove(i2, 1);
-                            string remainStr1 = readLineArgs.ReadedLine.Substring(i2) + " ";
-                            this.PSDDebugger.PSDPSHost.UI.Write(remainStr1);
-                            this.RawUI.CursorPosition = newCor1;
+                            readLineArgs.ReadedLine = readLineArgs.ReadedLine.Remove(index, 1);
+                            string remainStr = readLineArgs.ReadedLine.Substring(index) + " ";
+                            this.PSDDebugger.PSDPSHost.UI.Write(remainStr);
+                            this.RawUI.CursorPosition = cursor;
                             break;
                         }
                     case Keys.Left:
@@ -1043,10 +1040,10 @@ namespace PowerShellDebugger
                         }
                     case Keys.Home:
                         {
-                            int stPos2 = readLineArgs.StartPoint.X +
+                            int start = readLineArgs.StartPoint.X +
                                          readLineArgs.StartPoint.Y*this.RawUI.BufferSize.Width;
-                            this.RawUI.SetCursorPosition(new Coordinates(stPos2%this.RawUI.BufferSize.Width,
-                                                                      stPos2/this.RawUI.BufferSize.Width));
+                            this.RawUI.SetCursorPosition(new Coordinates(start%this.RawUI.BufferSize.Width,
+                                                                      start/this.RawUI.BufferSize.Width));
                             this.RawUI.CursorPosition = this.RawUI.CursorPosition;
                             break;
                         }
@@ -1061,22 +1058,22 @@ namespace PowerShellDebugger
                         }
                     case Keys.Delete:
                         {
-                            Coordinates newCor1 =
+                            Coordinates cursor =
                                 new Coordinates(this.RawUI.CursorPosition.X, this.RawUI.CursorPosition.Y);
-                            int stPos1 = this.RawUI.CursorPosition.X +
+                            int position = this.RawUI.CursorPosition.X +
                                          this.RawUI.CursorPosition.Y*this.RawUI.BufferSize.Width;
-                            int start1 = readLineArgs.StartPoint.X +
+                            int start = readLineArgs.StartPoint.X +
                                          readLineArgs.StartPoint.Y*this.RawUI.BufferSize.Width;
 
-                            int i1 = stPos1 - start1;
-                            if (i1 >= readLineArgs.ReadedLine.Length || i1 < 0)
+                            int index = position - start;
+                            if (index >= readLineArgs.ReadedLine.Length || index < 0)
                             {
                                 break;
                             }
-                            readLineArgs.ReadedLine = readLineArgs.ReadedLine.Remove(i1, 1);
-                            string remainStr = readLineArgs.ReadedLine.Substring(i1) + " ";
+                            readLineArgs.ReadedLine = readLineArgs.ReadedLine.Remove(index, 1);
+                            string remainStr = readLineArgs.ReadedLine.Substring(index) + " ";
                             this.PSDDebugger.PSDPSHost.UI.Write(remainStr);
-                            this.RawUI.CursorPosition = newCor1;
+                            this.RawUI.CursorPosition = cursor;
                             break;
                         }
                     default:
