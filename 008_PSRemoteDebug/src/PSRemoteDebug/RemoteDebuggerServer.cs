@@ -54,10 +54,10 @@ namespace PSRemoteDebug
             return new RemoteDebuggerServer(Guid.NewGuid().ToString().Replace('-', '0'), invoker, ConsoleFileName);
         }
         
-        void ThreadStartParameterized(object obj)
+        void StartClientThread(object obj)
         {
-            DummyThreadObject dummyThreadObject = obj as DummyThreadObject;
-            ThreadStart ThreadedColseConsoleEvery1Sec = null;
+            ClientStart clientStart = obj as ClientStart;
+            ThreadStart pingWhileActive = null;
             try
             {
                 if (remoteDebuggerClient == null)
@@ -127,10 +127,10 @@ namespace PSRemoteDebug
 
                     remoteDebuggerClient.SourceFile = SourceFile;
                     remoteDebuggerClient.Arguments = arguments;
-                    remoteDebuggerClient.ProcessCommand(dummyThreadObject.command);
+                    remoteDebuggerClient.ProcessCommand(clientStart.command);
 
-                    if (ThreadedColseConsoleEvery1Sec == null)
-                        ThreadedColseConsoleEvery1Sec = delegate
+                    if (pingWhileActive == null)
+                        pingWhileActive = delegate
                         {
                             while (RMStillActive)
                             {
@@ -138,7 +138,7 @@ namespace PSRemoteDebug
                             }
                         };
                     
-                    Thread t = new Thread(ThreadedColseConsoleEvery1Sec);
+                    Thread t = new Thread(pingWhileActive);
                     t.IsBackground = true;
                     t.Start();
                 } // if (remoteDebuggerClient == null)
@@ -146,17 +146,17 @@ namespace PSRemoteDebug
             catch (Exception e)
             {
                 OnDebugEnded(this, DebuggerStateChangedEventArgs.Empty);
-                dummyThreadObject.exception = e;
+                clientStart.exception = e;
             }
         }
 
         void StartNewClient(BarCommand command)
         {
-            Thread t = new Thread(new ParameterizedThreadStart(ThreadStartParameterized));
+            Thread t = new Thread(new ParameterizedThreadStart(StartClientThread));
             t.IsBackground = true;
-            DummyThreadObject dummyThreadObject = new DummyThreadObject();
-            dummyThreadObject.command = command;
-            t.Start(dummyThreadObject);
+            ClientStart clientStart = new ClientStart();
+            clientStart.command = command;
+            t.Start(clientStart);
             while(remoteDebuggerClient == null)
             {
                 if (!t.IsAlive)
@@ -164,8 +164,8 @@ namespace PSRemoteDebug
                 Thread.Sleep(10);
             }
 
-            if (dummyThreadObject.exception != null)
-                throw dummyThreadObject.exception;
+            if (clientStart.exception != null)
+                throw clientStart.exception;
         }
         public override object InitializeLifetimeService()
         {
@@ -175,7 +175,7 @@ namespace PSRemoteDebug
             lease.SponsorshipTimeout = TimeSpan.FromHours(12);
             return lease;
         }
-        class DummyThreadObject
+        class ClientStart
         {
             public BarCommand command;
             public Exception exception;
@@ -305,7 +305,7 @@ namespace PSRemoteDebug
             RemoteDebuggerServer server;
             if (servers.TryGetValue(sender.ClientID, out server))
             {
-                server.OnGetSourceEventHandler(server, out source);
+                server.OnGetSource(server, out source);
             }
             return source;
         }
@@ -663,7 +663,7 @@ namespace PSRemoteDebug
             }
         }
 
-        void OnGetSourceEventHandler(Debugger.Common.IDebugger sender, out string source)
+        void OnGetSource(Debugger.Common.IDebugger sender, out string source)
         {
             if (getSource != null)
             {
@@ -1034,7 +1034,7 @@ namespace PSRemoteDebug
             {
                 if (invoker != null && invoker.InvokeRequired)
                 {
-                    invoker.BeginInvoke(new BreakpointRemovedEventHandler(OnBreakpointAdded), new object[] { sender, e });
+                    invoker.BeginInvoke(new BreakpointAddedEventHandler(OnBreakpointAdded), new object[] { sender, e });
                 }
                 else
                 {
